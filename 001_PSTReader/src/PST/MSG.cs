@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Mail;
+using System.Runtime.CompilerServices;
+using System.Text;
+using MsgKit;
+using MsgKit.Enums;
+using PSTReader.Tools;
+
+namespace PSTReader.PST
+{
+  internal class MSG
+  {
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static void ConvertFromMessage(Stream stream, Message message)
+    {
+      string pathName = ConvertFromMessage(null, message);
+
+      using (FileStream fileStream = new FileStream(pathName, FileMode.Open))
+      {
+        fileStream.CopyTo(stream);
+      }
+
+      File.Delete(pathName);
+    }
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static string ConvertFromMessage(string pathName, Message message)
+    {
+      string temp_dir;
+      string temp_file_msg;
+
+      Random random = new Random();
+      Stack<MemoryStream> memoryStreams = new Stack<MemoryStream>();
+
+      if (string.IsNullOrEmpty(pathName))
+      {
+        string temp_dir2 = FileFolder.GetTempFolder();
+        FileFolder.GetTempFolder();
+        FileFolder.GetTempFolder();
+        temp_file_msg = temp_dir2 + random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml";
+        temp_dir = temp_dir2;
+      }
+      else if (Directory.Exists(pathName))
+      {
+        temp_dir = pathName;
+        temp_file_msg = temp_dir + random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml";
+      }
+      else if (File.Exists(pathName))
+      {
+        temp_dir = FileFolder.GetTempFolder();
+        temp_file_msg = pathName;
+        System.IO.File.Delete(pathName);
+      }
+      else
+      {
+        temp_dir = FileFolder.GetTempFolder();
+        temp_file_msg = pathName;
+      }
+
+      Sender from = new Sender(message.Header.FromAddress.Address, message.Header.FromAddress.DisplayName, AddressType.Smtp, MessageFormat.TextAndHtml, false, true);
+
+      Representing representing = new Representing(message.Header.FromAddress.Address, message.Header.FromAddress.DisplayName, AddressType.Smtp);
+
+      using (var email = new Email(from, representing, message.Subject, false, false, false))
+      {
+        email.Subject   = message.Subject;
+        email.BodyText  = message.Body;
+        email.BodyHtml  = message.IsBodyHtml ? message.BodyHtml : null;
+        email.Importance = (MsgKit.Enums.MessageImportance)message.Importance;
+        email.IconIndex = MessageIconIndex.ReadMail;
+
+        foreach (MailAddress mailAddress in message.Header.ToAddresses)
+        {
+          email.Recipients.AddTo(mailAddress.Address, mailAddress.DisplayName);
+        }
+        foreach (MailAddress mailAddress in message.Header.CcAddresses)
+        {
+          email.Recipients.AddCc(mailAddress.Address, mailAddress.DisplayName);
+        }
+
+        foreach (Attachment attachment in message.Attachments)
+        {
+          MemoryStream memoryStream = new MemoryStream();
+          memoryStreams.Push(memoryStream);
+          message.Folder.XstFile.SaveAttachment(memoryStream, attachment);
+          var name = attachment.FileName;
+          memoryStream.Seek(0, SeekOrigin.Begin);
+          email.Attachments.Add(memoryStream, name);
+        }
+
+        email.Save(@"c:\email.msg");
+
+        Process.Start(@"c:\Email.msg");
+      }
+
+      using (SmtpClient SmtpServer = new SmtpClient())
+      {
+        MailMessage mail = new MailMessage();
+        try
+        {
+          mail.Sender = message.Header.FromAddress;
+          mail.From = message.Header.FromAddress;
+        }
+        catch (Exception)
+        {
+          mail.Sender = null;
+        }
+
+        try
+        {
+          if (message.Header.ToAddresses != null)
+          {
+            foreach (MailAddress mailAddress in message.Header.ToAddresses)
+            {
+              mail.To.Add(mailAddress);
+            }
+          }
+        }
+        catch (Exception)
+        {
+        }
+
+        try
+        {
+          if (message.Header.CcAddresses != null)
+          {
+            foreach (MailAddress mailAddress in message.Header.CcAddresses)
+            {
+              mail.CC.Add(mailAddress);
+            }
+          }
+        }
+        catch (Exception)
+        {
+        }
+
+        mail.Subject = message.Subject;
+        mail.SubjectEncoding = Encoding.UTF8;
+
+        if (message.IsBodyHtml)
+        {
+          mail.Body = message.BodyHtml;
+          mail.IsBodyHtml = true;
+        }
+        else
+        {
+          mail.Body = message.Body;
+          mail.IsBodyHtml = false;
+        }
+        mail.BodyEncoding = Encoding.UTF8;
+
+        foreach (Attachment attachment in message.Attachments)
+        {
+          MemoryStream memoryStream = new MemoryStream();
+          memoryStreams.Push(memoryStream);
+          message.Folder.XstFile.SaveAttachment(memoryStream, attachment);
+          var name = attachment.FileName;
+          if (attachment.IsEmail)
+          {
+            name += ".msg";
+          }
+          memoryStream.Seek(0, SeekOrigin.Begin);
+          var att = new System.Net.Mail.Attachment(memoryStream, name);
+          mail.Attachments.Add(att);
+        }
+
+        SmtpServer.UseDefaultCredentials = true;
+        SmtpServer.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+        SmtpServer.PickupDirectoryLocation = temp_dir;
+        SmtpServer.Send(mail);
+
+        FileInfo file = new DirectoryInfo(temp_dir).GetFiles().OrderByDescending(f => f.LastWriteTime).First();
+
+        mail.Dispose();
+
+        while (memoryStreams.Count > 0)
+        {
+          memoryStreams.Pop().Dispose();
+        }
+
+        System.IO.File.Move(file.FullName, temp_file_msg);
+        return temp_file_msg;
+      }
+    }
+  }
+}

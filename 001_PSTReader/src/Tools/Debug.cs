@@ -1,0 +1,9 @@
+namespace PSTReader.Tools;
+#if DEBUG
+internal class Debug
+{
+    public Debug()
+    {
+    }
+}
+#endif
