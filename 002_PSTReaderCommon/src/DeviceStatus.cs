@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+
+namespace PSTReader.Common
+{
+    /// <summary>
+    /// Reads how this device is joined to a directory, from what `dsregcmd /status` prints on Windows.
+    /// </summary>
+    public class DeviceStatus : IDisposable
+    {
+        /// <summary>
+        /// Fills a DomainJoinStatus from the "Name : Value" lines of `dsregcmd /status`;
+        /// where the command cannot run, the status stays empty.
+        /// </summary>
+        public DomainJoinStatus GetDomainJoinInformation()
+        {
+            DomainJoinStatus status = new DomainJoinStatus();
+            if (!OperatingSystem.IsWindows())
+            {
+                return status;
+            }
+            string output;
+            try
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo("dsregcmd", "/status")
+                {
+                    RedirectStandardOutput = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                };
+                using Process process = Process.Start(startInfo)!;
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
+            catch
+            {
+                return status;
+            }
+
+            bool azureAdJoined = false, domainJoined = false, workplaceJoined = false, azureAdPrt = false;
+            foreach (string line in output.Split('\n'))
+            {
+                int colon = line.IndexOf(':');
+                if (colon < 0)
+                {
+                    continue;
+                }
+                string name = line.Substring(0, colon).Trim();
+                string value = line.Substring(colon + 1).Trim();
+                bool yes = value == "YES";
+                switch (name)
+                {
+                    case "AzureAdJoined": azureAdJoined = yes; break;
+                    case "DomainJoined": domainJoined = yes; break;
+                    case "WorkplaceJoined": workplaceJoined = yes; break;
+                    case "AzureAdPrt": azureAdPrt = yes; break;
+                    case "Device Name": status.DeviceName ??= value; break;
+                    case "DeviceId": status.DeviceId ??= value; break;
+                    case "TenantId": status.TenantId ??= value; break;
+                    case "IdpDomain": status.IdpDomain ??= value; break;
+                    case "JoinUserEmail": status.JoinUserEmail ??= value; break;
+                    case "UserEmail": status.UserEmail ??= value; break;
+                    case "NgcKeyId": status.UserKeyId ??= value; break;
+                }
+            }
+
+            status.joinType = azureAdJoined && domainJoined ? DomainJoinStatus.JoinType.hybridAzureADJoined
+                : azureAdJoined ? DomainJoinStatus.JoinType.azureADJoined
+                : workplaceJoined ? DomainJoinStatus.JoinType.azureADRegistered
+                : DomainJoinStatus.JoinType.unknown;
+            status.IsAdJoinedDevice = azureAdPrt && domainJoined;
+            return status;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
