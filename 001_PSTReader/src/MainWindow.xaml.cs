@@ -675,7 +675,7 @@ namespace PSTReader
 					{
 						json = regKey?.GetValue(REG_CONFIG) as string;
 						userConfig = JsonSerializer.Deserialize<Config>(json);
-						listView.ColumnsWith = applicationConfig.ColumnsConfig;
+						if (applicationConfig.ColumnsConfig == null) listView.ColumnsWith = userConfig?.ColumnsConfig;
 					}
 				}
 

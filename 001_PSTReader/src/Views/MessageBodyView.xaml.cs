@@ -62,6 +62,13 @@ public partial class MessageBodyView : UserControl
     {
     }
 
+    /// <summary>The three body controls overlap, so only the one for the body kind is shown.</summary>
+    private void ShowBody(UIElement body)
+    {
+        foreach(UIElement control in new UIElement[] { scrollTextMessage, wbMessage, rtfMessage })
+            control.Visibility = control == body ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     /// <summary>Sets the current message to display.</summary>
     /// <value>The message</value>
     public MessageView Message
@@ -93,6 +100,7 @@ public partial class MessageBodyView : UserControl
                     item.SortAndSaveAttachments(item.Message.Attachments);
 
                     //Manage text and HTML
+                    ShowBody(item.Message.IsBodyHtml ? wbMessage : item.Message.IsBodyRtf ? rtfMessage : item.Message.IsBodyText ? scrollTextMessage : null);
                     if(item.Message.IsBodyHtml)
                     {
                         var text = item.Message.GetBodyAsHtmlString();

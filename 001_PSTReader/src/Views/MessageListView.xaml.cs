@@ -242,7 +242,7 @@ public partial class MessageListView
         {
             // Details must be read before conversion so the mail file is complete.
             message.Message.Folder.XstFile.ReadMessageDetails(message.Message);
-            string file = PSTReader.PST.EML.ConvertFromMessage(null, message.Message);
+            string file = PSTReader.PST.EML.ConvertFromMessage((string)null, message.Message);
             // Each produced file is registered as a temporary file.
             FileFolder.AddTempFile(file);
             files.Add(file);

@@ -12,12 +12,12 @@ using PSTReader.Tools;
 
 namespace PSTReader.PST
 {
-  internal class MSG
+  internal class EML
   {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void ConvertFromMessage(Stream stream, Message message)
     {
-      string pathName = ConvertFromMessage(null, message);
+      string pathName = ConvertFromMessage((string)null, message);
 
       using (FileStream fileStream = new FileStream(pathName, FileMode.Open))
       {
@@ -67,6 +67,7 @@ namespace PSTReader.PST
 
       using (var email = new Email(from, representing, message.Subject, false, false, false))
       {
+        _ = email.Attachments; // MsgKit's Email.Dispose throws unless its attachment list was created
         email.Subject   = message.Subject;
         email.BodyText  = message.Body;
         email.BodyHtml  = message.IsBodyHtml ? message.BodyHtml : null;
@@ -91,10 +92,6 @@ namespace PSTReader.PST
           memoryStream.Seek(0, SeekOrigin.Begin);
           email.Attachments.Add(memoryStream, name);
         }
-
-        email.Save(@"c:\email.msg");
-
-        Process.Start(@"c:\Email.msg");
       }
 
       using (SmtpClient SmtpServer = new SmtpClient())

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace PSTReader
+{
+    /// <summary>
+    /// The application; App.xaml opens MainWindow at start.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
