@@ -265,6 +265,7 @@ namespace PSTReader
 			UpdateButtons();
 
 			messageListView.ItemsSource = FoundMessages;
+			messageListView.IsFolderNameVisible = true;
 			messageListView.ItemDoubleClicked += ListView_ItemDoubleClicked;
 
 			// イベントハンドラ登録

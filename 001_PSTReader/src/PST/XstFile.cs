@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
-using System.Runtime.CompilerServices;
 using System.Text;
 using static PSTReader.PST.EpropertyTag;
-
-[assembly: InternalsVisibleTo("PSTReader.Tests")]
 
 namespace PSTReader.PST;
 
