@@ -137,7 +137,7 @@ public class PstReaderTests
         Assert.Equal(("alice@example.com", "Alice"), (text.Header.FromAddress.Address, text.Header.FromAddress.DisplayName));
         Assert.Equal(new[] { "bob@example.com" }, text.Header.ToAddresses.Select(a => a.Address));
         Assert.Equal(new[] { "carol@example.com" }, text.Header.CcAddresses.Select(a => a.Address));
-        Assert.Equal(new[] { ("big.bin", true, false), (null, false, true) }, text.Attachments.Select(a => (a.FileName, a.IsFile, a.IsEmail)));
+        Assert.Equal(new[] { ("big.bin", true, false), ("Inner", false, true) }, text.Attachments.Select(a => (a.FileName, a.IsFile, a.IsEmail)));
         var p = text.Properties.ToDictionary(x => x.CsvId, x => (object)x.Value);
         Assert.Equal("Received: from test", p["007d"]);
         Assert.Equal(((short)-5, true, 1L << 40, 2.5), ((short)p["6600"], (bool)p["6601"], (long)p["6602"], (double)p["6603"]));
@@ -181,6 +181,7 @@ public class PstReaderTests
         Assert.Equal(("Text", "alice@example.com", "bob@example.com"), (eml.Subject, eml.From.Mailboxes.Single().Address, eml.To.Mailboxes.Single().Address));
         Assert.Equal("Text of Text", eml.TextBody.Trim());
         var parts = eml.Attachments.OfType<MimePart>().ToList();
+        Assert.Equal(new[] { "big.bin", "Inner.msg" }, parts.Select(p => p.FileName));
         var content = new MemoryStream();
         parts[0].Content.DecodeTo(content);
         Assert.Equal(Big, content.ToArray());

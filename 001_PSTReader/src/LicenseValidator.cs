@@ -38,7 +38,8 @@ namespace PSTReader.Common
         {
             string certificate = Properties.Settings.Default.License;
             License license = string.IsNullOrEmpty(certificate) ? null : LicenseHelper.LoadCertificate(certificate, PRIVATE_KEY);
-            var (status, registered, type) = LicenseHelper.ConfirmLicenseRegistrationAsync(license).Result;
+            // Run on the thread pool: the call's awaits must not wait for a UI thread blocked here.
+            var (status, registered, type) = Task.Run(() => LicenseHelper.ConfirmLicenseRegistrationAsync(license)).Result;
             bool confirmed = status == SERVICE_STATUS.OK || status == SERVICE_STATUS.Created;
             LicenseStatus flags = 0;
 

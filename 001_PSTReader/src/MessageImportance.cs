@@ -1,4 +1,4 @@
 namespace PSTReader;
 
-/// <summary>PidTagImportance; the values match MsgKit's MessageImportance, which EML casts to.</summary>
+/// <summary>PidTagImportance: 0 low, 1 normal, 2 high.</summary>
 public enum MessageImportance { Low, Normal, High }

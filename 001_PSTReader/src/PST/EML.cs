@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using System.Runtime.CompilerServices;
 using System.Text;
-using MsgKit;
-using MsgKit.Enums;
 using PSTReader.Tools;
 
 namespace PSTReader.PST
@@ -59,39 +56,6 @@ namespace PSTReader.PST
       {
         temp_dir = FileFolder.GetTempFolder();
         temp_file_msg = pathName;
-      }
-
-      Sender from = new Sender(message.Header.FromAddress.Address, message.Header.FromAddress.DisplayName, AddressType.Smtp, MessageFormat.TextAndHtml, false, true);
-
-      Representing representing = new Representing(message.Header.FromAddress.Address, message.Header.FromAddress.DisplayName, AddressType.Smtp);
-
-      using (var email = new Email(from, representing, message.Subject, false, false, false))
-      {
-        _ = email.Attachments; // MsgKit's Email.Dispose throws unless its attachment list was created
-        email.Subject   = message.Subject;
-        email.BodyText  = message.Body;
-        email.BodyHtml  = message.IsBodyHtml ? message.BodyHtml : null;
-        email.Importance = (MsgKit.Enums.MessageImportance)message.Importance;
-        email.IconIndex = MessageIconIndex.ReadMail;
-
-        foreach (MailAddress mailAddress in message.Header.ToAddresses)
-        {
-          email.Recipients.AddTo(mailAddress.Address, mailAddress.DisplayName);
-        }
-        foreach (MailAddress mailAddress in message.Header.CcAddresses)
-        {
-          email.Recipients.AddCc(mailAddress.Address, mailAddress.DisplayName);
-        }
-
-        foreach (Attachment attachment in message.Attachments)
-        {
-          MemoryStream memoryStream = new MemoryStream();
-          memoryStreams.Push(memoryStream);
-          message.Folder.XstFile.SaveAttachment(memoryStream, attachment);
-          var name = attachment.FileName;
-          memoryStream.Seek(0, SeekOrigin.Begin);
-          email.Attachments.Add(memoryStream, name);
-        }
       }
 
       using (SmtpClient SmtpServer = new SmtpClient())

@@ -130,7 +130,7 @@ public class XstFile
                 string cid = a.Str(PidTagAttachContentId);
                 m.Attachments.Add(new Attachment
                 {
-                    Owner = m, Node = subs[id], FileName = a.Str(PidTagAttachLongFilename) ?? a.Str(PidTagAttachFilename),
+                    Owner = m, Node = subs[id], FileName = a.Str(PidTagAttachLongFilename) ?? a.Str(PidTagAttachFilename) ?? (method == 5 ? a.Str(PidTagDisplayName) : null),
                     DisplayName = a.Str(PidTagDisplayName), Size = a.Int(PidTagAttachSize), IsFile = method == 1, IsEmail = method == 5,
                     ContentId = cid, MimeTag = a.Str(PidTagAttachMimeTag), Hidden = a.Bool(PidTagAttachmentHidden),
                     IsInline = (a.Int(PidTagAttachFlags) & 4) != 0 || cid != null && m.BodyHtml?.Contains("cid:" + cid, StringComparison.OrdinalIgnoreCase) == true

@@ -307,6 +307,7 @@ public partial class MessageListView
                 pathName = GetEmailsExportFolderNameDialog(messages[0]);
                 if (pathName != null)
                 {
+                    messages[0].Message.Folder.XstFile.ReadMessageDetails(messages[0].Message);
                     _ = PSTReader.PST.EML.ConvertFromMessage(pathName, messages[0].Message);
                 }
             }
