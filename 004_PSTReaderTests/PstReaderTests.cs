@@ -30,11 +30,6 @@ public class PstReaderTests
         var text = Mail("Text", new TestAttachment { FileName = "big.bin", Data = Big }, new TestAttachment { DisplayName = "Inner", Embedded = Mail("Inner") });
         text.TransportHeaders = "Received: from test";
         text.Importance = 2;
-        text.Extra = new()
-        {
-            [0x66000002] = (short)-5, [0x6601000B] = true, [0x66020014] = 1L << 40, [0x66030005] = 2.5,
-            [0x66050048] = new Guid("01234567-89ab-cdef-0123-456789abcdef"), [0x6606101F] = new[] { "one", "two" }, [0x66070102] = new byte[] { 9, 8 }
-        };
         var html = Mail("Html");
         html.SubjectPrefix = "RE: ";
         html.Html = Encoding.Latin1.GetBytes("<p>caf\u00e9 \u0080</p>");   // 0x80 is the euro sign in code page 1252
@@ -118,9 +113,9 @@ public class PstReaderTests
         Assert.Equal(new[] { "Text", "RE: Html", "Rtf" }, inbox.Messages.Select(m => m.Subject));
         var m = inbox.Messages[0];
         Assert.Equal(("Alice", "Bob; Nobody", "Carol", Delivered), (m.From, m.To, m.Cc, m.Date.Value));
-        Assert.Equal((MessageImportance.High, true, true), (m.Importance, m.IsRead, m.HasAttachment));
+        Assert.Equal((MessageImportance.High, true), (m.Importance, m.HasAttachment));
         Assert.Same(inbox, m.Folder);
-        Assert.Equal((false, false, null), (inbox.Messages[1].IsRead, inbox.Messages[1].HasAttachment, inbox.Messages[2].Cc));
+        Assert.Equal((false, null), (inbox.Messages[1].HasAttachment, inbox.Messages[2].Cc));
         Assert.Empty(search.Messages);
     }
 
@@ -140,10 +135,6 @@ public class PstReaderTests
         Assert.Equal(new[] { ("big.bin", true, false), ("Inner", false, true) }, text.Attachments.Select(a => (a.FileName, a.IsFile, a.IsEmail)));
         var p = text.Properties.ToDictionary(x => x.CsvId, x => (object)x.Value);
         Assert.Equal("Received: from test", p["007d"]);
-        Assert.Equal(((short)-5, true, 1L << 40, 2.5), ((short)p["6600"], (bool)p["6601"], (long)p["6602"], (double)p["6603"]));
-        Assert.Equal(new Guid("01234567-89ab-cdef-0123-456789abcdef"), p["6605"]);
-        Assert.Equal(new object[] { "one", "two" }, (object[])p["6606"]);
-        Assert.Equal(new byte[] { 9, 8 }, p["6607"]);
 
         Assert.Equal((true, false, "<p>caf\u00e9 \u20ac</p>"), (html.IsBodyHtml, html.IsBodyRtf, html.BodyHtml));
         // HTML is present too, but PidTagNativeBody says RTF.

@@ -82,25 +82,11 @@ internal static class Ltp
 
     static object Value(EpropertyType t, byte[] d, Encoding ansi)
     {
-        if ((t & MultipleFlag) != 0)
-        {
-            var one = t & ~MultipleFlag;
-            int size = FixedSize(one), n = size > 0 ? d.Length / size : (int)U32(d, 0);
-            return Enumerable.Range(0, n).Select(i => Value(one, size > 0 ? d[(i * size)..((i + 1) * size)]
-                : d[(int)U32(d, 4 + 4 * i)..(i + 1 < n ? (int)U32(d, 8 + 4 * i) : d.Length)], ansi)).ToArray();
-        }
         return t switch
         {
-            Integer16 => BitConverter.ToInt16(d),
             Integer32 or ErrorCode => BitConverter.ToInt32(d),
-            Floating32 => BitConverter.ToSingle(d),
-            Floating64 => BitConverter.ToDouble(d),
-            Currency => BitConverter.ToInt64(d) / 10000m,
-            FloatingTime => DateTime.FromOADate(BitConverter.ToDouble(d)),
             EpropertyType.Boolean => d[0] != 0,
-            Integer64 => BitConverter.ToInt64(d),
             Time => BitConverter.ToInt64(d) is long ft and >= 0 and < 2650467743999999999 ? (object)DateTime.FromFileTimeUtc(ft) : null,
-            EpropertyType.Guid => new Guid(d.AsSpan(0, 16)),
             String8 => ansi.GetString(d),
             EpropertyType.String => Encoding.Unicode.GetString(d),
             EpropertyType.Object => MemoryMarshal.Read<PtypObjectValue>(d),

@@ -33,7 +33,6 @@ public class Message
     public DateTime? Date { get; set; }         // delivery time, else submit time (local time)
     public long Size { get; set; }
     public MessageImportance Importance { get; set; }
-    public bool IsRead { get; set; }
     public bool HasAttachment { get; set; }
     public string MessageClass { get; set; }
     public bool IsEncryptedOrSigned => MessageClass?.StartsWith("IPM.Note.SMIME", StringComparison.OrdinalIgnoreCase) == true;
@@ -62,7 +61,7 @@ public class Message
         Size = p.Int(PidTagMessageSize);
         Importance = (MessageImportance)p.Int(PidTagImportance, 1);
         int flags = p.Int(PidTagMessageFlags);
-        (IsRead, HasAttachment) = ((flags & 0x01) != 0, (flags & 0x10) != 0);
+        HasAttachment = (flags & 0x10) != 0;
         MessageClass = p.Str(PidTagMessageClass);
     }
 

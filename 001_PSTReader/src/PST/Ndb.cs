@@ -19,7 +19,7 @@ internal readonly record struct Node(ulong Data, ulong Sub);
 internal sealed class Ndb : IDisposable
 {
     // mpbbCrypt: R (mpbbR), S (mpbbS), I (mpbbI) of [MS-PST] 5.1.
-    static readonly byte[] Crypt = Convert.FromHexString(
+    internal static readonly byte[] CryptTable = Convert.FromHexString(
         "41361362A8216EBBF416CC047F64E85D1EF2CB2A74C55E35D295479E962D9A884C7D843FDBAC31B6485FF6C4D8398BE7233B388EC8C1DF25B120A546604E9CFBAAD35651457C550007C92B9D859B09A08FADB30F63AB894BD7A7155A716642BF264A6B98FAEA7753B270052CFD593A867ECE06EB827857C78D43AFB41CD45BCD" +
         "E2E9274FC3087280CFB0EFF5286DBE304D3492D50E3C2232E5E4F99FC2D10A8112E1EE918376E397E6618A1779A4B7DC907A5C8C02A6CA69DE501A1193B9528758FCED1D37491B6AE0293399BD6CD994F340546FF0C673B8D63E6518441FDD6710F10C19ECAE03A1147BA90BFFF8A3C0A201F72EBC2468750DFEBA2FB5D0DA3D" +
         "14530F56B3C87A9CEB65481716159F02CC547C83000D0C0BA262A876DBD9EDC7C5A4DCAC8574D6D0A79BAE9A967166C36399B8DD73928E847DA55ED15D93B1575150808952944F4E0A6BBC8D7F6E47464140440111CB033FF7F4E1A98F3C3AF9FBF0193082092EC99DA08649EE6F4D6DC42D813425871B88AAFC06A11238FD4C" +
@@ -119,18 +119,18 @@ internal sealed class Ndb : IDisposable
     {
         if (crypt == 1)
         {
-            for (int i = 0; i < d.Length; i++) d[i] = Crypt[512 + d[i]];
+            for (int i = 0; i < d.Length; i++) d[i] = CryptTable[512 + d[i]];
             return;
         }
         var w = (ushort)(key ^ (key >> 16));
         for (int i = 0; i < d.Length; i++, w++)
         {
             byte b = (byte)(d[i] + (byte)w);
-            b = Crypt[b];
+            b = CryptTable[b];
             b = (byte)(b + (byte)(w >> 8));
-            b = Crypt[256 + b];
+            b = CryptTable[256 + b];
             b = (byte)(b - (byte)(w >> 8));
-            b = Crypt[512 + b];
+            b = CryptTable[512 + b];
             d[i] = (byte)(b - (byte)w);
         }
     }

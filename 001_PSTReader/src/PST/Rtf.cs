@@ -8,7 +8,7 @@ namespace PSTReader.PST;
 /// <summary><b>[MS-OXRTFCP]</b>: PidTagRtfCompressed, stored raw (MELA) or LZFu-compressed.</summary>
 internal static class Rtf
 {
-    static readonly byte[] Preload = Encoding.ASCII.GetBytes(
+    internal static readonly byte[] InitialDictionary = Encoding.ASCII.GetBytes(
         @"{\rtf1\ansi\mac\deff0\deftab720{\fonttbl;}{\f0\fnil \froman \fswiss \fmodern \fscript \fdecor MS Sans SerifSymbolArialTimes New RomanCourier{\colortbl\red0\green0\blue0" +
         "\r\n" + @"\par \pard\plain\f0\fs20\b\i\u\tab\tx");
 
@@ -17,8 +17,8 @@ internal static class Rtf
         int compSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(d), rawSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(4));
         if (BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(8)) == 0x414C454D) return d[16..Math.Min(d.Length, 16 + rawSize)];
         var dict = new byte[4096];
-        Preload.CopyTo(dict, 0);
-        int w = Preload.Length, i = 16, end = Math.Min(d.Length, compSize + 4);
+        InitialDictionary.CopyTo(dict, 0);
+        int w = InitialDictionary.Length, i = 16, end = Math.Min(d.Length, compSize + 4);
         var o = new MemoryStream(rawSize);
         void Put(byte b)
         {
