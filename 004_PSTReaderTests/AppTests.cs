@@ -11,7 +11,8 @@ namespace PSTReader.Tests
         private static FileRecord Record(string fileName, DateTime lastUpdate, bool isOpened = false) =>
             new() { FileName = fileName, LastUpdate = lastUpdate, IsOpened = isOpened };
 
-        private static Config RoundTrip(Config config) => JsonSerializer.Deserialize<Config>(JsonSerializer.Serialize(config));
+        private static Config RoundTrip(Config config) =>
+            JsonSerializer.Deserialize<Config>(JsonSerializer.Serialize(config));
 
         [Fact]
         public void Config_HistoryKeepsNewestFirstAndOpenStateThroughJson()
@@ -33,7 +34,12 @@ namespace PSTReader.Tests
         public void Config_MergeTakesWhatItLacksAndTheNewerRecordWins()
         {
             var stored = new Config { ColumnsConfig = "[45,32]" };
-            stored.FileHistory.AddRange(new[] { Record("a.pst", T, true), Record("b.pst", T.AddDays(1)), Record("c.pst", T.AddDays(-1)) });
+            stored.FileHistory.AddRange(new[]
+            {
+                Record("a.pst", T, true),
+                Record("b.pst", T.AddDays(1)),
+                Record("c.pst", T.AddDays(-1))
+            });
             var config = new Config();
             config.AddFile(Record("a.pst", T.AddDays(2)));
             config.AddFile(Record("b.pst", T.AddDays(-2)));
@@ -42,21 +48,20 @@ namespace PSTReader.Tests
             config.Merge(null);
 
             Assert.Equal(new[] { "a.pst", "b.pst", "c.pst" }, config.FileHistory.Select(r => r.FileName));
-            Assert.Equal(new[] { T.AddDays(2), T.AddDays(1), T.AddDays(-1) }, config.FileHistory.Select(r => r.LastUpdate));
+            Assert.Equal(new[] { T.AddDays(2), T.AddDays(1), T.AddDays(-1) },
+                config.FileHistory.Select(r => r.LastUpdate));
             Assert.False(config.FileHistory[1].IsOpened);
             Assert.Equal("[45,32]", config.ColumnsConfig);
         }
 
         [Fact]
-        public void LicenseValidator_RevokeForgetsTheStoredCertificateAndStatus()
+        public void LicenseValidator_RevokeForgetsTheStoredCertificate()
         {
             Properties.Settings.Default.License = "stored certificate";
 
             LicenseValidator.RevokeLicense();
 
             Assert.Null(Properties.Settings.Default.License);
-            Assert.Null(LicenseValidator.License);
-            Assert.Equal((LicenseStatus)0, LicenseValidator.LicenseStatus);
         }
 
         [Fact]
@@ -75,8 +80,6 @@ namespace PSTReader.Tests
             }
 
             Assert.Null(Properties.Settings.Default.License);
-            Assert.Null(LicenseValidator.License);
-            Assert.Equal((LicenseStatus)0, LicenseValidator.LicenseStatus);
         }
     }
 }

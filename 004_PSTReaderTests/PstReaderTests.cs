@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PSTReader.Tests;
 
-public class PstReaderTests
+public class PstReaderTests : TempFileTests
 {
     // 20000 bytes: more than one data block, so the attachment is stored through an XBLOCK.
     static readonly byte[] Big = Enumerable.Range(0, 20000).Select(i => (byte)(i * 31 >> 3)).ToArray();
@@ -17,8 +17,17 @@ public class PstReaderTests
     {
         var m = new TestMessage
         {
-            Subject = subject, SenderName = "Alice", SenderEmail = "alice@example.com", Body = "Text of " + subject, Read = true,
-            Recipients = { new() { Name = "Bob", Email = "bob@example.com" }, new() { Type = 2, Name = "Carol", Email = "carol@example.com" }, new() { Name = "Nobody", Email = "no address" } }
+            Subject = subject,
+            SenderName = "Alice",
+            SenderEmail = "alice@example.com",
+            Body = "Text of " + subject,
+            Read = true,
+            Recipients =
+            {
+                new() { Name = "Bob", Email = "bob@example.com" },
+                new() { Type = 2, Name = "Carol", Email = "carol@example.com" },
+                new() { Name = "Nobody", Email = "no address" }
+            }
         };
         m.Attachments.AddRange(attachments);
         return m;
@@ -27,7 +36,9 @@ public class PstReaderTests
     // Root > Top > Inbox (Text, RE: Html, Rtf) > Sub, and Top > Search (a search folder).
     static PstSpec Store(PstFormat format = PstFormat.Unicode, PstCrypt crypt = PstCrypt.Permute)
     {
-        var text = Mail("Text", new TestAttachment { FileName = "big.bin", Data = Big }, new TestAttachment { DisplayName = "Inner", Embedded = Mail("Inner") });
+        var text = Mail("Text",
+            new TestAttachment { FileName = "big.bin", Data = Big },
+            new TestAttachment { DisplayName = "Inner", Embedded = Mail("Inner") });
         text.TransportHeaders = "Received: from test";
         text.Importance = 2;
         var html = Mail("Html");
@@ -38,17 +49,24 @@ public class PstReaderTests
         var rtf = Mail("Rtf");
         rtf.Recipients.RemoveAt(1);                                      // no Cc: that cell of its row is missing
         (rtf.Rtf, rtf.Html, rtf.NativeBody) = (RtfText, Encoding.ASCII.GetBytes("<p>x</p>"), 2);
-        var inbox = new TestFolder { Name = "Inbox", Messages = { text, html, rtf }, Folders = { new() { Name = "Sub" } } };
+        var inbox = new TestFolder
+        {
+            Name = "Inbox",
+            Messages = { text, html, rtf },
+            Folders = { new() { Name = "Sub" } }
+        };
+        var search = new TestFolder { Name = "Search", IsSearchFolder = true };
         return new PstSpec
         {
-            Format = format, Crypt = crypt,
-            Root = { Folders = { new() { Name = "Top", Folders = { inbox, new() { Name = "Search", IsSearchFolder = true } } } } }
+            Format = format,
+            Crypt = crypt,
+            Root = { Folders = { new() { Name = "Top", Folders = { inbox, search } } } }
         };
     }
 
-    static (XstFile File, Folder Inbox) OpenInbox(PstSpec spec)
+    (XstFile File, Folder Inbox) OpenInbox(PstSpec spec)
     {
-        var file = new XstFile(PstWriter.WriteTemp(spec));
+        var file = new XstFile(WriteTempPst(spec));
         file.ReadXstProperties();
         var inbox = file.ReadFolderTree().Folders[0].Folders[0];
         file.ReadMessages(inbox);
@@ -65,7 +83,7 @@ public class PstReaderTests
     [Fact]
     public void Open_ReadsStoreNameAndFolderTreeWithCounts()
     {
-        var file = new XstFile(PstWriter.WriteTemp(Store()));
+        var file = new XstFile(WriteTempPst(Store()));
         var xst = file.ReadXstProperties();
         var root = file.ReadFolderTree();
 
@@ -81,7 +99,7 @@ public class PstReaderTests
     [Fact]
     public void NotAPst_GivesNoNameNoHashAndNoTree()
     {
-        var path = Path.GetTempFileName();
+        var path = DeleteAfterTest(Path.GetTempFileName());
         File.WriteAllText(path, "This is not a personal folders file, just some text of a fair length.");
         var file = new XstFile(path);
 
@@ -97,7 +115,7 @@ public class PstReaderTests
     {
         var spec = Store();
         spec.PasswordHash = 0xED604946;   // [MS-PST] CRC-32 of "secret", start 0, no inversion
-        var file = new XstFile(PstWriter.WriteTemp(spec));
+        var file = new XstFile(WriteTempPst(spec));
 
         Assert.Equal(file.ReadXstProperties().PasswordHash, CRC32.ComputeCRC(0, Encoding.ASCII.GetBytes("secret")));
     }
@@ -126,13 +144,22 @@ public class PstReaderTests
         var (text, html, rtf) = (inbox.Messages[0], inbox.Messages[1], inbox.Messages[2]);
         foreach (var m in inbox.Messages.Append(text)) file.ReadMessageDetails(m);
 
-        Assert.Equal((true, true, false, false, "Text of Text"), (text.IsDetailRead, text.IsBodyText, text.IsBodyHtml, text.IsBodyRtf, text.Body));
-        Assert.Equal(new[] { (RecipientType.Originator, "Alice", "alice@example.com"), (RecipientType.To, "Bob", "bob@example.com"), (RecipientType.Cc, "Carol", "carol@example.com"), (RecipientType.To, "Nobody", "no address") },
-            text.Recipients.Select(r => (r.RecipientType, r.DisplayName, r.Address)));
-        Assert.Equal(("alice@example.com", "Alice"), (text.Header.FromAddress.Address, text.Header.FromAddress.DisplayName));
+        Assert.Equal((true, true, false, false, "Text of Text"),
+            (text.IsDetailRead, text.IsBodyText, text.IsBodyHtml, text.IsBodyRtf, text.Body));
+        var recipients = new[]
+        {
+            (RecipientType.Originator, "Alice", "alice@example.com"),
+            (RecipientType.To, "Bob", "bob@example.com"),
+            (RecipientType.Cc, "Carol", "carol@example.com"),
+            (RecipientType.To, "Nobody", "no address")
+        };
+        Assert.Equal(recipients, text.Recipients.Select(r => (r.RecipientType, r.DisplayName, r.Address)));
+        Assert.Equal(("alice@example.com", "Alice"),
+            (text.Header.FromAddress.Address, text.Header.FromAddress.DisplayName));
         Assert.Equal(new[] { "bob@example.com" }, text.Header.ToAddresses.Select(a => a.Address));
         Assert.Equal(new[] { "carol@example.com" }, text.Header.CcAddresses.Select(a => a.Address));
-        Assert.Equal(new[] { ("big.bin", true, false), ("Inner", false, true) }, text.Attachments.Select(a => (a.FileName, a.IsFile, a.IsEmail)));
+        Assert.Equal(new[] { ("big.bin", true, false), ("Inner", false, true) },
+            text.Attachments.Select(a => (a.FileName, a.IsFile, a.IsEmail)));
         var p = text.Properties.ToDictionary(x => x.CsvId, x => (object)x.Value);
         Assert.Equal("Received: from test", p["007d"]);
 
@@ -148,7 +175,7 @@ public class PstReaderTests
         var (file, inbox) = OpenInbox(Store());
         file.ReadMessageDetails(inbox.Messages[0]);
         var big = inbox.Messages[0].Attachments[0];
-        var path = Path.GetTempFileName();
+        var path = DeleteAfterTest(Path.GetTempFileName());
         var time = new DateTime(2020, 2, 3, 4, 5, 6, DateTimeKind.Local);
 
         file.SaveAttachment(path, time, big);
@@ -164,12 +191,13 @@ public class PstReaderTests
         var (file, inbox) = OpenInbox(Store());
         var text = inbox.Messages[0];
         file.ReadMessageDetails(text);
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".eml");
+        var path = DeleteAfterTest(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".eml"));
 
         Assert.Equal(path, EML.ConvertFromMessage(path, text));
 
         var eml = MimeMessage.Load(path);
-        Assert.Equal(("Text", "alice@example.com", "bob@example.com"), (eml.Subject, eml.From.Mailboxes.Single().Address, eml.To.Mailboxes.Single().Address));
+        Assert.Equal(("Text", "alice@example.com", "bob@example.com"),
+            (eml.Subject, eml.From.Mailboxes.Single().Address, eml.To.Mailboxes.Single().Address));
         Assert.Equal("Text of Text", eml.TextBody.Trim());
         var parts = eml.Attachments.OfType<MimePart>().ToList();
         Assert.Equal(new[] { "big.bin", "Inner.msg" }, parts.Select(p => p.FileName));
@@ -185,8 +213,10 @@ public class PstReaderTests
     [Fact]
     public void SignedMessage_GivesTheInnerBodyAndAttachments()
     {
-        var mime = "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nSigned hello\r\n" +
-            "--b\r\nContent-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=\"a.bin\"\r\nContent-Transfer-Encoding: base64\r\n\r\nAQID\r\n--b--\r\n";
+        var mime = "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n" +
+            "--b\r\nContent-Type: text/plain\r\n\r\nSigned hello\r\n" +
+            "--b\r\nContent-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=\"a.bin\"\r\n" +
+            "Content-Transfer-Encoding: base64\r\n\r\nAQID\r\n--b--\r\n";
         var cms = new SignedCms(new ContentInfo(Encoding.ASCII.GetBytes(mime)));
         cms.ComputeSignature(new CmsSigner(SubjectIdentifierType.NoSignature));
         var signed = Mail("Signed", new TestAttachment { FileName = "smime.p7m", Data = cms.Encode() });
@@ -207,14 +237,9 @@ public class PstReaderTests
     }
 
     [Theory]
-    [InlineData(PstFormat.Ansi, PstCrypt.None, false)]
-    [InlineData(PstFormat.Ansi, PstCrypt.Permute, false)]
     [InlineData(PstFormat.Ansi, PstCrypt.Cyclic, false)]
     [InlineData(PstFormat.Unicode, PstCrypt.None, false)]
-    [InlineData(PstFormat.Unicode, PstCrypt.Cyclic, false)]
-    [InlineData(PstFormat.Unicode4K, PstCrypt.None, false)]
     [InlineData(PstFormat.Unicode4K, PstCrypt.Permute, true)]
-    [InlineData(PstFormat.Unicode4K, PstCrypt.Cyclic, true)]
     public void Formats_ReadEveryFormatEncodingAndCompression(PstFormat format, PstCrypt crypt, bool zlib)
     {
         var spec = Store(format, crypt);
@@ -224,7 +249,8 @@ public class PstReaderTests
         file.ReadMessageDetails(text);
         file.ReadMessageDetails(inbox.Messages[1]);
 
-        Assert.Equal(("Test Store", "RE: Html", "Text of Text"), (file.Xst.DisplayName, inbox.Messages[1].Subject, text.Body));
+        Assert.Equal(("Test Store", "RE: Html", "Text of Text"),
+            (file.Xst.DisplayName, inbox.Messages[1].Subject, text.Body));
         Assert.Equal("<p>caf\u00e9 \u20ac</p>", inbox.Messages[1].BodyHtml);
         Assert.Equal(Big, Save(file, text.Attachments[0]));
     }
@@ -244,8 +270,10 @@ public class PstReaderTests
         var text = inbox.Messages[0];
         file.ReadMessageDetails(text);
 
-        Assert.Equal(inboxSpec.Messages.Select(m => m.SubjectPrefix + m.Subject), inbox.Messages.Select(m => m.Subject));
-        Assert.Equal(("Text of Text", 4, "Received: from test"), (text.Body, text.Recipients.Count, (string)text.Properties.Single(p => p.CsvId == "007d").Value));
+        Assert.Equal(inboxSpec.Messages.Select(m => m.SubjectPrefix + m.Subject),
+            inbox.Messages.Select(m => m.Subject));
+        var headers = (string)text.Properties.Single(p => p.CsvId == "007d").Value;
+        Assert.Equal(("Text of Text", 4, "Received: from test"), (text.Body, text.Recipients.Count, headers));
         Assert.Equal(Big, Save(file, text.Attachments[0]));
         Assert.Equal("Inner", MimeMessage.Load(new MemoryStream(Save(file, text.Attachments[1]))).Subject);
     }

@@ -4,14 +4,14 @@ using Xunit;
 
 namespace PSTReader.Tests;
 
-public class ViewTests
+public class ViewTests : TempFileTests
 {
     // Opens the file as MainWindow.LoadXstFile does.
-    static (View View, RootFolderView Root) Open(params TestFolder[] folders)
+    (View View, RootFolderView Root) Open(params TestFolder[] folders)
     {
         var spec = new PstSpec();
         spec.Root.Folders.AddRange(folders);
-        var view = new View { File = new XstFile(PstWriter.WriteTemp(spec)) };
+        var view = new View { File = new XstFile(WriteTempPst(spec)) };
         var root = new RootFolderView(view);
         view.File.ReadXstProperties();
         view.UpdateFolderViews(view.File.ReadFolderTree(), root);
@@ -20,11 +20,19 @@ public class ViewTests
     }
 
     // One message in an Inbox, read as MainWindow does when the folder, then the message, is selected.
-    static MessageView Read(params TestAttachment[] attachments)
+    MessageView Read(params TestAttachment[] attachments)
     {
-        var inbox = Open(new TestFolder { Name = "Inbox", Messages = { new() {
-            Subject = "Hello", SenderName = "Alice", SenderEmail = "alice@example.com", Importance = 2, TransportHeaders = "Received: from test",
-            Recipients = { new() { Name = "Bob", Email = "bob@example.com" } }, Attachments = attachments.ToList() } } }).View.RootFolderViews[0];
+        var message = new TestMessage
+        {
+            Subject = "Hello",
+            SenderName = "Alice",
+            SenderEmail = "alice@example.com",
+            Importance = 2,
+            TransportHeaders = "Received: from test",
+            Recipients = { new() { Name = "Bob", Email = "bob@example.com" } },
+            Attachments = attachments.ToList()
+        };
+        var inbox = Open(new TestFolder { Name = "Inbox", Messages = { message } }).View.RootFolderViews[0];
         inbox.RootView.File.ReadMessages(inbox.Folder);
         inbox.UpdateMessageViews();
         inbox.RootView.File.ReadMessageDetails(inbox.MessageViews[0].Message);
@@ -35,12 +43,15 @@ public class ViewTests
     public void UpdateFolderViews_BuildsTheTreeWithCountsAndRootView()
     {
         var sub = new TestFolder { Name = "Sub", Messages = { new() } };
-        var (view, root) = Open(new TestFolder { Name = "Inbox", Messages = { new() { Read = true }, new() }, Folders = { sub } }, new TestFolder { Name = "Sent" });
+        var (view, root) = Open(
+            new TestFolder { Name = "Inbox", Messages = { new() { Read = true }, new() }, Folders = { sub } },
+            new TestFolder { Name = "Sent" });
 
         var inbox = view.RootFolderViews[0];
         Assert.Equal(new[] { "Inbox", "Sent" }, view.RootFolderViews.Select(f => f.Name));
         Assert.Equal("Sub", inbox.FolderViews.Single().Name);
-        Assert.Equal((2u, 1u, 3u, 2u), (inbox.ContentCount, inbox.ContentUnreadCount, inbox.TotalContentCount, inbox.TotalContentUnreadCount));
+        Assert.Equal((2u, 1u, 3u, 2u),
+            (inbox.ContentCount, inbox.ContentUnreadCount, inbox.TotalContentCount, inbox.TotalContentUnreadCount));
         Assert.Equal((3u, 2u), (root.TotalContentCount, root.TotalContentUnreadCount));
         Assert.Same(root, inbox.FolderViews[0].RootView);
     }
@@ -74,7 +85,10 @@ public class ViewTests
     [Fact]
     public void SortAndSaveAttachments_LeavesOutHiddenAndInlineOnes()
     {
-        var mv = Read(new() { FileName = "a.txt" }, new() { FileName = "h.txt", Hidden = true }, new() { FileName = "i.png", Flags = 4 });
+        var mv = Read(
+            new() { FileName = "a.txt" },
+            new() { FileName = "h.txt", Hidden = true },
+            new() { FileName = "i.png", Flags = 4 });
         var changed = new List<string>();
         mv.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
