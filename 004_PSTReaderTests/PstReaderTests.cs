@@ -15,7 +15,7 @@ public class PstReaderTests : TempFileTests
 
     static TestMessage Mail(string subject, params TestAttachment[] attachments)
     {
-        var m = new TestMessage
+        var message = new TestMessage
         {
             Subject = subject,
             SenderName = "Alice",
@@ -29,8 +29,8 @@ public class PstReaderTests : TempFileTests
                 new() { Name = "Nobody", Email = "no address" }
             }
         };
-        m.Attachments.AddRange(attachments);
-        return m;
+        message.Attachments.AddRange(attachments);
+        return message;
     }
 
     // Root > Top > Inbox (Text, RE: Html, Rtf) > Sub, and Top > Search (a search folder).
@@ -48,7 +48,9 @@ public class PstReaderTests : TempFileTests
         html.Read = false;
         var rtf = Mail("Rtf");
         rtf.Recipients.RemoveAt(1);                                      // no Cc: that cell of its row is missing
-        (rtf.Rtf, rtf.Html, rtf.NativeBody) = (RtfText, Encoding.ASCII.GetBytes("<p>x</p>"), 2);
+        rtf.Rtf = RtfText;
+        rtf.Html = Encoding.ASCII.GetBytes("<p>x</p>");
+        rtf.NativeBody = 2;
         var inbox = new TestFolder
         {
             Name = "Inbox",
@@ -129,10 +131,10 @@ public class PstReaderTests : TempFileTests
         file.ReadMessages(search);
 
         Assert.Equal(new[] { "Text", "RE: Html", "Rtf" }, inbox.Messages.Select(m => m.Subject));
-        var m = inbox.Messages[0];
-        Assert.Equal(("Alice", "Bob; Nobody", "Carol", Delivered), (m.From, m.To, m.Cc, m.Date.Value));
-        Assert.Equal((MessageImportance.High, true), (m.Importance, m.HasAttachment));
-        Assert.Same(inbox, m.Folder);
+        var first = inbox.Messages[0];
+        Assert.Equal(("Alice", "Bob; Nobody", "Carol", Delivered), (first.From, first.To, first.Cc, first.Date.Value));
+        Assert.Equal((MessageImportance.High, true), (first.Importance, first.HasAttachment));
+        Assert.Same(inbox, first.Folder);
         Assert.Equal((false, null), (inbox.Messages[1].HasAttachment, inbox.Messages[2].Cc));
         Assert.Empty(search.Messages);
     }
@@ -141,8 +143,14 @@ public class PstReaderTests : TempFileTests
     public void ReadDetails_ReadsBodiesRecipientsAddressesAndProperties()
     {
         var (file, inbox) = OpenInbox(Store());
-        var (text, html, rtf) = (inbox.Messages[0], inbox.Messages[1], inbox.Messages[2]);
-        foreach (var m in inbox.Messages.Append(text)) file.ReadMessageDetails(m);
+        var text = inbox.Messages[0];
+        var html = inbox.Messages[1];
+        var rtf = inbox.Messages[2];
+        // The text message is read twice: a second read must give the same details.
+        foreach (var message in inbox.Messages.Append(text))
+        {
+            file.ReadMessageDetails(message);
+        }
 
         Assert.Equal((true, true, false, false, "Text of Text"),
             (text.IsDetailRead, text.IsBodyText, text.IsBodyHtml, text.IsBodyRtf, text.Body));
@@ -160,8 +168,8 @@ public class PstReaderTests : TempFileTests
         Assert.Equal(new[] { "carol@example.com" }, text.Header.CcAddresses.Select(a => a.Address));
         Assert.Equal(new[] { ("big.bin", true, false), ("Inner", false, true) },
             text.Attachments.Select(a => (a.FileName, a.IsFile, a.IsEmail)));
-        var p = text.Properties.ToDictionary(x => x.CsvId, x => (object)x.Value);
-        Assert.Equal("Received: from test", p["007d"]);
+        var properties = text.Properties.ToDictionary(x => x.CsvId, x => (object)x.Value);
+        Assert.Equal("Received: from test", properties["007d"]);
 
         Assert.Equal((true, false, "<p>caf\u00e9 \u20ac</p>"), (html.IsBodyHtml, html.IsBodyRtf, html.BodyHtml));
         // HTML is present too, but PidTagNativeBody says RTF.
@@ -220,20 +228,21 @@ public class PstReaderTests : TempFileTests
         var cms = new SignedCms(new ContentInfo(Encoding.ASCII.GetBytes(mime)));
         cms.ComputeSignature(new CmsSigner(SubjectIdentifierType.NoSignature));
         var signed = Mail("Signed", new TestAttachment { FileName = "smime.p7m", Data = cms.Encode() });
-        (signed.MessageClass, signed.Body) = ("IPM.Note.SMIME", null);
+        signed.MessageClass = "IPM.Note.SMIME";
+        signed.Body = null;
         var spec = Store();
         spec.Root.Folders[0].Folders[0].Messages.Add(signed);
         var (file, inbox) = OpenInbox(spec);
-        var m = inbox.Messages[3];
-        file.ReadMessageDetails(m);
+        var message = inbox.Messages[3];
+        file.ReadMessageDetails(message);
 
-        Assert.True(m.IsEncryptedOrSigned);
-        m.ReadSignedOrEncryptedMessage(file);
+        Assert.True(message.IsEncryptedOrSigned);
+        message.ReadSignedOrEncryptedMessage(file);
 
-        Assert.Equal((true, "Signed hello"), (m.IsBodyText, m.Body.Trim()));
-        var a = Assert.Single(m.Attachments);
-        Assert.Equal("a.bin", a.FileName);
-        Assert.Equal(new byte[] { 1, 2, 3 }, Save(file, a));
+        Assert.Equal((true, "Signed hello"), (message.IsBodyText, message.Body.Trim()));
+        var attachment = Assert.Single(message.Attachments);
+        Assert.Equal("a.bin", attachment.FileName);
+        Assert.Equal(new byte[] { 1, 2, 3 }, Save(file, attachment));
     }
 
     [Theory]
@@ -263,7 +272,10 @@ public class PstReaderTests : TempFileTests
         var spec = Store(format);
         // Small pages and blocks: B-trees with index levels, XXBLOCKs, heaps over many pages,
         // row matrices over several blocks, SIBLOCK subnode trees and BTHs with index levels.
-        (spec.BTreeLeafMax, spec.BlockMax, spec.SubnodeLeafMax, spec.BthLeafMax) = (3, 256, 2, 4);
+        spec.BTreeLeafMax = 3;
+        spec.BlockMax = 256;
+        spec.SubnodeLeafMax = 2;
+        spec.BthLeafMax = 4;
         var inboxSpec = spec.Root.Folders[0].Folders[0];
         inboxSpec.Messages.AddRange(Enumerable.Range(0, 30).Select(i => Mail("More " + i)));
         var (file, inbox) = OpenInbox(spec);

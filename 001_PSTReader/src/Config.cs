@@ -10,21 +10,21 @@ namespace PSTReader
     public class Config
     {
         public List<FileRecord> FileHistory { get; set; } = new List<FileRecord>();   // Newest first
-        public string ColumnsConfig { get; set; }                                       // MessageListView column widths (JSON)
+        public string ColumnsConfig { get; set; }   // MessageListView column widths (JSON)
 
         /// <summary>
         /// Puts the record first, replacing one with the same file name, and marks it open.
         /// </summary>
         public void AddFile(FileRecord record)
         {
-            FileHistory.RemoveAll(r => r.FileName == record.FileName);
+            FileHistory.RemoveAll(entry => entry.FileName == record.FileName);
             record.IsOpened = true;
             FileHistory.Insert(0, record);
         }
 
         public void CloseFile(string fileName)
         {
-            foreach (FileRecord record in FileHistory.Where(r => r.FileName == fileName))
+            foreach (FileRecord record in FileHistory.Where(entry => entry.FileName == fileName))
             {
                 record.IsOpened = false;
             }
@@ -41,7 +41,7 @@ namespace PSTReader
 
             foreach (FileRecord stored in other.FileHistory)
             {
-                FileRecord own = FileHistory.FirstOrDefault(r => r.FileName == stored.FileName);
+                FileRecord own = FileHistory.FirstOrDefault(entry => entry.FileName == stored.FileName);
 
                 if (own == null || stored.LastUpdate > own.LastUpdate)
                 {
@@ -50,7 +50,7 @@ namespace PSTReader
                 }
             }
 
-            FileHistory = FileHistory.OrderByDescending(r => r.LastUpdate).ToList();
+            FileHistory = FileHistory.OrderByDescending(entry => entry.LastUpdate).ToList();
             ColumnsConfig ??= other.ColumnsConfig;
         }
     }

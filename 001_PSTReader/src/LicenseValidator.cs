@@ -37,7 +37,9 @@ namespace PSTReader.Common
         public static void CheckLicenseStatus()
         {
             string certificate = Properties.Settings.Default.License;
-            License license = string.IsNullOrEmpty(certificate) ? null : LicenseHelper.LoadCertificate(certificate, PRIVATE_KEY);
+            License license = null;
+            if (!string.IsNullOrEmpty(certificate))
+                license = LicenseHelper.LoadCertificate(certificate, PRIVATE_KEY);
             // Run on the thread pool: the call's awaits must not wait for a UI thread blocked here.
             var (status, registered, type) = Task.Run(() => LicenseHelper.ConfirmLicenseRegistrationAsync(license)).Result;
             bool confirmed = status == SERVICE_STATUS.OK || status == SERVICE_STATUS.Created;

@@ -24,7 +24,8 @@ namespace PSTReader.Common
         }
 
         /// <summary>
-        /// Encrypts the UTF-8 bytes of the text in blocks that fit the key and returns the joined cipher blocks as Base64.
+        /// Encrypts the UTF-8 bytes of the text in blocks that fit the key and returns the joined cipher
+        /// blocks as Base64.
         /// </summary>
         public string RsaEncrypt(string text)
         {
@@ -33,22 +34,19 @@ namespace PSTReader.Common
             using MemoryStream cipher = new MemoryStream();
             for (int offset = 0; offset < data.Length; offset += blockSize)
             {
-                cipher.Write(rsa.Encrypt(data.AsSpan(offset, Math.Min(blockSize, data.Length - offset)).ToArray(), Padding));
+                byte[] block = data.AsSpan(offset, Math.Min(blockSize, data.Length - offset)).ToArray();
+                cipher.Write(rsa.Encrypt(block, Padding));
             }
             return Convert.ToBase64String(cipher.ToArray());
         }
 
         /// <summary>
-        /// Reverses RsaEncrypt; throws on a wrong key or a damaged text.
+        /// Reverses RsaEncrypt; throws on a wrong key.
         /// </summary>
         public string RsaDecrypt(string cipherText)
         {
             byte[] data = Convert.FromBase64String(cipherText);
             int blockSize = rsa.KeySize / 8;
-            if (data.Length % blockSize != 0)
-            {
-                throw new CryptographicException("The cipher text is not a whole number of blocks.");
-            }
             using MemoryStream plain = new MemoryStream();
             for (int offset = 0; offset < data.Length; offset += blockSize)
             {

@@ -10,15 +10,11 @@ namespace PSTReader.Common
     {
         /// <summary>
         /// Fills a DomainJoinStatus from the "Name : Value" lines of `dsregcmd /status`;
-        /// where the command cannot run, the status stays empty.
+        /// where the command cannot run (as off Windows), the status stays empty.
         /// </summary>
         public DomainJoinStatus GetDomainJoinInformation()
         {
             DomainJoinStatus status = new DomainJoinStatus();
-            if (!OperatingSystem.IsWindows())
-            {
-                return status;
-            }
             string output;
             try
             {
@@ -37,7 +33,10 @@ namespace PSTReader.Common
                 return status;
             }
 
-            bool azureAdJoined = false, domainJoined = false, workplaceJoined = false, azureAdPrt = false;
+            bool azureAdJoined = false;
+            bool domainJoined = false;
+            bool workplaceJoined = false;
+            bool azureAdPrt = false;
             foreach (string line in output.Split('\n'))
             {
                 int colon = line.IndexOf(':');
@@ -50,24 +49,58 @@ namespace PSTReader.Common
                 bool yes = value == "YES";
                 switch (name)
                 {
-                    case "AzureAdJoined": azureAdJoined = yes; break;
-                    case "DomainJoined": domainJoined = yes; break;
-                    case "WorkplaceJoined": workplaceJoined = yes; break;
-                    case "AzureAdPrt": azureAdPrt = yes; break;
-                    case "Device Name": status.DeviceName ??= value; break;
-                    case "DeviceId": status.DeviceId ??= value; break;
-                    case "TenantId": status.TenantId ??= value; break;
-                    case "IdpDomain": status.IdpDomain ??= value; break;
-                    case "JoinUserEmail": status.JoinUserEmail ??= value; break;
-                    case "UserEmail": status.UserEmail ??= value; break;
-                    case "NgcKeyId": status.UserKeyId ??= value; break;
+                    case "AzureAdJoined":
+                        azureAdJoined = yes;
+                        break;
+                    case "DomainJoined":
+                        domainJoined = yes;
+                        break;
+                    case "WorkplaceJoined":
+                        workplaceJoined = yes;
+                        break;
+                    case "AzureAdPrt":
+                        azureAdPrt = yes;
+                        break;
+                    case "Device Name":
+                        status.DeviceName ??= value;
+                        break;
+                    case "DeviceId":
+                        status.DeviceId ??= value;
+                        break;
+                    case "TenantId":
+                        status.TenantId ??= value;
+                        break;
+                    case "IdpDomain":
+                        status.IdpDomain ??= value;
+                        break;
+                    case "JoinUserEmail":
+                        status.JoinUserEmail ??= value;
+                        break;
+                    case "UserEmail":
+                        status.UserEmail ??= value;
+                        break;
+                    case "NgcKeyId":
+                        status.UserKeyId ??= value;
+                        break;
                 }
             }
 
-            status.joinType = azureAdJoined && domainJoined ? DomainJoinStatus.JoinType.hybridAzureADJoined
-                : azureAdJoined ? DomainJoinStatus.JoinType.azureADJoined
-                : workplaceJoined ? DomainJoinStatus.JoinType.azureADRegistered
-                : DomainJoinStatus.JoinType.unknown;
+            if (azureAdJoined && domainJoined)
+            {
+                status.joinType = DomainJoinStatus.JoinType.hybridAzureADJoined;
+            }
+            else if (azureAdJoined)
+            {
+                status.joinType = DomainJoinStatus.JoinType.azureADJoined;
+            }
+            else if (workplaceJoined)
+            {
+                status.joinType = DomainJoinStatus.JoinType.azureADRegistered;
+            }
+            else
+            {
+                status.joinType = DomainJoinStatus.JoinType.unknown;
+            }
             status.IsAdJoinedDevice = azureAdPrt && domainJoined;
             return status;
         }

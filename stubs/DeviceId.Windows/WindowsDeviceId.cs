@@ -27,7 +27,8 @@ namespace DeviceId
         /// <summary>
         /// Runs the configuration only on Windows.
         /// </summary>
-        public static DeviceIdBuilder OnWindows(this DeviceIdBuilder builder, Action<WindowsDeviceIdBuilder> windowsBuilderConfiguration)
+        public static DeviceIdBuilder OnWindows(this DeviceIdBuilder builder,
+            Action<WindowsDeviceIdBuilder> windowsBuilderConfiguration)
         {
             if (OperatingSystem.IsWindows())
             {
@@ -43,8 +44,10 @@ namespace DeviceId
         {
             if (OperatingSystem.IsWindows())
             {
-                string? machineId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\SQMClient", "MachineId", null) as string;
-                builder.BaseBuilder.AddComponent("WindowsDeviceId", new DeviceIdComponent(machineId ?? string.Empty));
+                string? machineId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\SQMClient", "MachineId", null)
+                    as string;
+                var component = new DeviceIdComponent(machineId ?? string.Empty);
+                builder.BaseBuilder.AddComponent("WindowsDeviceId", component);
             }
             return builder;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using static PSTReader.PST.EpropertyType;
@@ -11,11 +12,30 @@ namespace PSTReader.PST;
 /// <summary>Decoded properties of a property context or of a table row.</summary>
 internal sealed class PropSet : Dictionary<EpropertyTag, object>
 {
-    internal string Str(EpropertyTag t) => TryGetValue(t, out var v) ? v as string : null;
-    internal int Int(EpropertyTag t, int def = 0) => TryGetValue(t, out var v) && v is int i ? i : def;
-    internal bool Bool(EpropertyTag t) => TryGetValue(t, out var v) && v is true;
-    internal DateTime? Time(EpropertyTag t) => TryGetValue(t, out var v) ? v as DateTime? : null;
-    internal byte[] Bin(EpropertyTag t) => TryGetValue(t, out var v) ? v as byte[] : null;
+    internal string Str(EpropertyTag tag)
+    {
+        return TryGetValue(tag, out var value) ? value as string : null;
+    }
+
+    internal int Int(EpropertyTag tag, int defaultValue = 0)
+    {
+        return TryGetValue(tag, out var value) && value is int number ? number : defaultValue;
+    }
+
+    internal bool Bool(EpropertyTag tag)
+    {
+        return TryGetValue(tag, out var value) && value is true;
+    }
+
+    internal DateTime? Time(EpropertyTag tag)
+    {
+        return TryGetValue(tag, out var value) ? value as DateTime? : null;
+    }
+
+    internal byte[] Bin(EpropertyTag tag)
+    {
+        return TryGetValue(tag, out var value) ? value as byte[] : null;
+    }
 }
 
 /// <summary>
@@ -24,131 +44,277 @@ internal sealed class PropSet : Dictionary<EpropertyTag, object>
 /// </summary>
 internal static class Ltp
 {
-    static Ltp() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-
-    static int U16(byte[] b, int at) => BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(at));
-    static uint U32(byte[] b, int at) => BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(at));
-
-    /// <summary>A heap on node: its pages are the blocks of the node's data.</summary>
-    sealed class Heap
+    static Ltp()
     {
-        readonly List<byte[]> pages;
-        readonly bool k4;
-        internal Heap(Ndb ndb, ulong bid) => (pages, k4) = (ndb.Blocks(bid), ndb.K4);
-        internal uint UserRoot => U32(pages[0], 4);
+        // 8-bit strings may be in any Windows code page.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    }
+
+    private static int ReadUInt16(byte[] bytes, int offset)
+    {
+        return BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(offset));
+    }
+
+    private static uint ReadUInt32(byte[] bytes, int offset)
+    {
+        return BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(offset));
+    }
+
+    /// <summary>
+    /// <b>[MS-PST] Section 2.3.1</b>: a heap on node; its pages are the blocks of the node's data.
+    /// </summary>
+    private sealed class Heap
+    {
+        private readonly List<byte[]> pages;
+        private readonly bool isUnicode4K;
+
+        internal Heap(Ndb ndb, ulong bid)
+        {
+            pages = ndb.Blocks(bid);
+            isUnicode4K = ndb.IsUnicode4K;
+        }
+
+        /// <summary>hidUserRoot of the heap's header: the HID of its client's root.</summary>
+        internal uint UserRoot => ReadUInt32(pages[0], 4);
 
         /// <summary>The allocation an HID names; HID 0 is an empty value.</summary>
         internal byte[] this[uint hid]
         {
             get
             {
-                if (hid == 0) return Array.Empty<byte>();
-                int index = (int)(hid >> 5) & (k4 ? 0x3FFF : 0x7FF);
-                var p = pages[(int)(hid >> (k4 ? 19 : 16))];
-                int map = U16(p, 0) + 4;
-                return p[U16(p, map + 2 * (index - 1))..U16(p, map + 2 * index)];
+                if (hid == 0)
+                {
+                    return Array.Empty<byte>();
+                }
+
+                int allocationIndex = (int)(hid >> 5) & (isUnicode4K ? 0x3FFF : 0x7FF);
+                var page = pages[(int)(hid >> (isUnicode4K ? 19 : 16))];
+                // ibHnpm, at the page's start, locates the page map, whose rgibAlloc starts 4 bytes in.
+                int allocationOffsets = ReadUInt16(page, 0) + 4;
+                int start = ReadUInt16(page, allocationOffsets + 2 * (allocationIndex - 1));
+                int end = ReadUInt16(page, allocationOffsets + 2 * allocationIndex);
+                return page[start..end];
             }
         }
     }
 
     /// <summary>The leaf records (key and data) of the BTH whose header is at hid.</summary>
-    static List<byte[]> Bth(Heap heap, uint hid)
+    private static List<byte[]> Bth(Heap heap, uint hid)
     {
-        var h = heap[hid];
-        int cbKey = h[1], cbEnt = h[2];
-        var list = new List<byte[]>();
-        void Walk(uint root, int level)
+        // BTHHEADER: bType, cbKey, cbEnt, bIdxLevels, hidRoot.
+        var header = heap[hid];
+        var records = new List<byte[]>();
+        CollectRecords(heap, ReadUInt32(header, 4), header[3], header[1], header[2], records);
+        return records;
+    }
+
+    /// <summary>Adds the leaf records under a BTH node; an index record holds its child's HID after the key.</summary>
+    private static void CollectRecords(Heap heap, uint hid, int level, int keySize, int dataSize, List<byte[]> records)
+    {
+        var node = heap[hid];
+        int recordSize = keySize + (level > 0 ? 4 : dataSize);
+        for (int offset = 0; offset + recordSize <= node.Length; offset += recordSize)
         {
-            var d = heap[root];
-            int size = cbKey + (level > 0 ? 4 : cbEnt);
-            for (int i = 0; i + size <= d.Length; i += size)
-                if (level > 0) Walk(U32(d, i + cbKey), level - 1);
-                else list.Add(d[i..(i + size)]);
+            if (level > 0)
+            {
+                CollectRecords(heap, ReadUInt32(node, offset + keySize), level - 1, keySize, dataSize, records);
+            }
+            else
+            {
+                records.Add(node[offset..(offset + recordSize)]);
+            }
         }
-        Walk(U32(h, 4), h[3]);
-        return list;
     }
 
     /// <summary>A value at an HNID: an allocation of the heap, or a subnode's data.</summary>
-    static byte[] Hnid(Ndb ndb, Heap heap, Dictionary<uint, Node> subs, uint hnid) =>
-        (hnid & 0x1F) == 0 ? heap[hnid] : ndb.ReadAll(subs[hnid].Data);
-
-    /// <summary>Size of a fixed-size type, 0 for variable-size ones.</summary>
-    static int FixedSize(EpropertyType t) => t switch
+    private static byte[] ReadHnid(Ndb ndb, Heap heap, Dictionary<uint, Node> subNodes, uint hnid)
     {
-        Integer16 => 2, EpropertyType.Boolean => 1, Integer32 or Floating32 or ErrorCode => 4,
-        Floating64 or Currency or FloatingTime or Integer64 or Time => 8, EpropertyType.Guid => 16, _ => 0
+        if ((hnid & 0x1F) == 0)
+        {
+            return heap[hnid];
+        }
+
+        return ndb.ReadAll(subNodes[hnid].Data);
+    }
+
+    /// <summary>Size of a value of a fixed-size type, 0 for a variable-size one.</summary>
+    private static int FixedSize(EpropertyType type) => type switch
+    {
+        EpropertyType.Boolean => 1,
+        Integer16 => 2,
+        Integer32 or Floating32 or ErrorCode => 4,
+        Floating64 or Currency or FloatingTime or Integer64 or Time => 8,
+        EpropertyType.Guid => 16,
+        _ => 0
     };
 
-    static object Value(EpropertyType t, byte[] d, Encoding ansi)
+    /// <summary>The value of the types the program reads; a value of another type stays as its bytes.</summary>
+    private static object Value(EpropertyType type, byte[] data, Encoding ansiEncoding) => type switch
     {
-        return t switch
+        Integer32 or ErrorCode => BitConverter.ToInt32(data),
+        EpropertyType.Boolean => data[0] != 0,
+        Time => ReadTime(data),
+        String8 => ansiEncoding.GetString(data),
+        EpropertyType.String => Encoding.Unicode.GetString(data),
+        EpropertyType.Object => MemoryMarshal.Read<PtypObjectValue>(data),
+        _ => data
+    };
+
+    /// <summary>A FILETIME as a UTC time; null when it lies outside the times DateTime holds.</summary>
+    private static DateTime? ReadTime(byte[] data)
+    {
+        long fileTime = BitConverter.ToInt64(data);
+        if (fileTime < 0 || fileTime > DateTime.MaxValue.ToFileTimeUtc())
         {
-            Integer32 or ErrorCode => BitConverter.ToInt32(d),
-            EpropertyType.Boolean => d[0] != 0,
-            Time => BitConverter.ToInt64(d) is long ft and >= 0 and < 2650467743999999999 ? (object)DateTime.FromFileTimeUtc(ft) : null,
-            String8 => ansi.GetString(d),
-            EpropertyType.String => Encoding.Unicode.GetString(d),
-            EpropertyType.Object => MemoryMarshal.Read<PtypObjectValue>(d),
-            _ => d
-        };
+            return null;
+        }
+
+        return DateTime.FromFileTimeUtc(fileTime);
     }
 
     /// <summary>Reads the property context of a node; skip leaves one property out (e.g. attachment data).</summary>
-    internal static PropSet PC(this Ndb ndb, Node node, Dictionary<uint, Node> subs, EpropertyTag skip = 0)
+    internal static PropSet PC(this Ndb ndb, Node node, Dictionary<uint, Node> subNodes, EpropertyTag skip = 0)
     {
         var heap = new Heap(ndb, node.Data);
-        var raw = new List<(PCBTH e, byte[] d)>();
-        foreach (var r in Bth(heap, heap.UserRoot))
+        var values = new List<(PCBTH Entry, byte[] Data)>();
+        foreach (var record in Bth(heap, heap.UserRoot))
         {
-            var e = MemoryMarshal.Read<PCBTH>(r);
-            if (e.wPropId == skip) continue;
-            uint v = e.dwValueHnid.Value;
-            int size = FixedSize(e.wPropType);
-            raw.Add((e, size is > 0 and <= 4 ? BitConverter.GetBytes(v) : Hnid(ndb, heap, subs, v)));
+            var entry = MemoryMarshal.Read<PCBTH>(record);
+            if (entry.wPropId == skip)
+            {
+                continue;
+            }
+
+            uint hnid = entry.dwValueHnid.Value;
+            int size = FixedSize(entry.wPropType);
+            if (size > 0 && size <= 4)
+            {
+                // A value of up to 4 bytes stands in dwValueHnid itself.
+                values.Add((entry, BitConverter.GetBytes(hnid)));
+            }
+            else
+            {
+                values.Add((entry, ReadHnid(ndb, heap, subNodes, hnid)));
+            }
         }
-        var cp = raw.FirstOrDefault(x => x.e.wPropId == EpropertyTag.PidTagMessageCodepage && x.e.wPropType == Integer32).d;
-        var ansi = Encoding.GetEncoding(cp == null ? 1252 : BitConverter.ToInt32(cp));
-        var p = new PropSet();
-        foreach (var (e, d) in raw) p[e.wPropId] = Value(e.wPropType, d, ansi);
-        return p;
+
+        // 8-bit strings are in the message's code page, else in Windows-1252.
+        var codePage = values.FirstOrDefault(value => value.Entry.wPropId == EpropertyTag.PidTagMessageCodepage
+            && value.Entry.wPropType == Integer32).Data;
+        var ansiEncoding = Encoding.GetEncoding(codePage == null ? 1252 : BitConverter.ToInt32(codePage));
+        var properties = new PropSet();
+        foreach (var (entry, data) in values)
+        {
+            properties[entry.wPropId] = Value(entry.wPropType, data, ansiEncoding);
+        }
+
+        return properties;
     }
 
-    internal static PropSet PC(this Ndb ndb, Node node, EpropertyTag skip = 0) => ndb.PC(node, ndb.SubNodes(node.Sub), skip);
+    internal static PropSet PC(this Ndb ndb, Node node, EpropertyTag skip = 0)
+    {
+        return ndb.PC(node, ndb.SubNodes(node.Sub), skip);
+    }
 
-    /// <summary>Reads the rows of a table context, each with its row id (the NID of the object it lists).</summary>
+    /// <summary>Reads the rows of a table context, each with its row ID (the NID of the object it lists).</summary>
     internal static List<(uint Id, PropSet Row)> Table(this Ndb ndb, Node node)
     {
-        var subs = ndb.SubNodes(node.Sub);
+        var subNodes = ndb.SubNodes(node.Sub);
         var heap = new Heap(ndb, node.Data);
-        var h = heap[heap.UserRoot];
-        var info = MemoryMarshal.Read<TCINFO>(h);
-        int rowSize = info.rgibTCI_bm;
-        uint hnid = info.hnidRows.Value;
-        // Rows never span blocks: each block holds floor(its size / row size) rows.
-        var slots = new List<(byte[] Block, int At)>();
-        foreach (var b in hnid == 0 ? new List<byte[]>() : (hnid & 0x1F) == 0 ? new List<byte[]> { heap[hnid] } : ndb.Blocks(subs[hnid].Data))
-            for (int at = 0; at + rowSize <= b.Length; at += rowSize) slots.Add((b, at));
-        var ids = Bth(heap, info.hidRowIndex.Value).Select(r => ndb.Ansi
-            ? (MemoryMarshal.Read<TCROWIDANSI>(r).dwRowID, (int)MemoryMarshal.Read<TCROWIDANSI>(r).dwRowIndex)
-            : (MemoryMarshal.Read<TCROWIDUnicode>(r).dwRowID, (int)MemoryMarshal.Read<TCROWIDUnicode>(r).dwRowIndex));
-        var ansi = Encoding.GetEncoding(1252);
+        var tableHeader = heap[heap.UserRoot];
+        var info = MemoryMarshal.Read<TCINFO>(tableHeader);
+        var rowPlaces = RowPlaces(ndb, heap, subNodes, info);
+        var ansiEncoding = Encoding.GetEncoding(1252);
         var rows = new List<(uint, PropSet)>();
-        foreach (var (id, index) in ids.OrderBy(x => x.Item2))
+        foreach (var (id, index) in RowIds(ndb, heap, info).OrderBy(rowId => rowId.Index))
         {
-            var (row, at) = slots[index];
-            var p = new PropSet();
-            for (int c = 0; c < info.cCols; c++)
+            var (rowBlock, rowOffset) = rowPlaces[index];
+            var row = new PropSet();
+            for (int i = 0; i < info.cCols; i++)
             {
-                int col = 22 + 8 * c, ib = at + U16(h, col + 4), cb = h[col + 6], bit = h[col + 7];
-                if ((row[at + info.rgibTCI_1b + bit / 8] & (0x80 >> (bit % 8))) == 0) continue;
-                var type = (EpropertyType)U16(h, col);
-                int size = FixedSize(type);
-                var d = size > 0 && size <= cb ? row[ib..(ib + cb)] : Hnid(ndb, heap, subs, U32(row, ib));
-                p[(EpropertyTag)U16(h, col + 2)] = Value(type, d, ansi);
+                int columnOffset = Unsafe.SizeOf<TCINFO>() + i * Unsafe.SizeOf<TCOLDESC>();
+                var column = MemoryMarshal.Read<TCOLDESC>(tableHeader.AsSpan(columnOffset));
+                // The cell existence bitmap, after the 1-byte cells, has a bit for each column, high bit first.
+                int bitmapByte = rowBlock[rowOffset + info.rgibTCI_1b + column.iBit / 8];
+                if ((bitmapByte & (0x80 >> (column.iBit % 8))) == 0)
+                {
+                    continue;
+                }
+
+                int cellOffset = rowOffset + column.ibData;
+                int size = FixedSize(column.wPropType);
+                byte[] data;
+                if (size > 0 && size <= column.cbData)
+                {
+                    data = rowBlock[cellOffset..(cellOffset + column.cbData)];
+                }
+                else
+                {
+                    data = ReadHnid(ndb, heap, subNodes, ReadUInt32(rowBlock, cellOffset));
+                }
+
+                row[column.wPropId] = Value(column.wPropType, data, ansiEncoding);
             }
-            rows.Add((id, p));
+
+            rows.Add((id, row));
         }
+
         return rows;
+    }
+
+    /// <summary>
+    /// Where each row of the row matrix lies: in a heap allocation or in the blocks of a subnode. Rows
+    /// never span blocks: each block holds as many whole rows as fit in it.
+    /// </summary>
+    private static List<(byte[] Block, int Offset)> RowPlaces(Ndb ndb, Heap heap, Dictionary<uint, Node> subNodes,
+        TCINFO info)
+    {
+        int rowSize = info.rgibTCI_bm;
+        uint hnidRows = info.hnidRows.Value;
+        List<byte[]> blocks;
+        if (hnidRows == 0)
+        {
+            blocks = new List<byte[]>();
+        }
+        else if ((hnidRows & 0x1F) == 0)
+        {
+            blocks = new List<byte[]> { heap[hnidRows] };
+        }
+        else
+        {
+            blocks = ndb.Blocks(subNodes[hnidRows].Data);
+        }
+
+        var places = new List<(byte[], int)>();
+        foreach (var block in blocks)
+        {
+            for (int offset = 0; offset + rowSize <= block.Length; offset += rowSize)
+            {
+                places.Add((block, offset));
+            }
+        }
+
+        return places;
+    }
+
+    /// <summary>The TCROWID records of the row index: each row's ID and its index in the row matrix.</summary>
+    private static List<(uint Id, int Index)> RowIds(Ndb ndb, Heap heap, TCINFO info)
+    {
+        var rowIds = new List<(uint, int)>();
+        foreach (var record in Bth(heap, info.hidRowIndex.Value))
+        {
+            if (ndb.IsAnsi)
+            {
+                var rowId = MemoryMarshal.Read<TCROWIDANSI>(record);
+                rowIds.Add((rowId.dwRowID, rowId.dwRowIndex));
+            }
+            else
+            {
+                var rowId = MemoryMarshal.Read<TCROWIDUnicode>(record);
+                rowIds.Add((rowId.dwRowID, (int)rowId.dwRowIndex));
+            }
+        }
+
+        return rowIds;
     }
 }

@@ -22,6 +22,9 @@ public class MessageHeader
 
 public class Message
 {
+    private const int MessageFlagHasAttachment = 0x10;             // mfHasAttach of PidTagMessageFlags
+    private const string OidEnvelopedData = "1.2.840.113549.1.7.3"; // CMS enveloped (encrypted) content
+
     internal uint Nid;
     internal Node? Node;                        // set for an attached message, which has no NID of its own
     internal byte[] BodyRtf;                    // decompressed PidTagRtfCompressed
@@ -35,7 +38,8 @@ public class Message
     public MessageImportance Importance { get; set; }
     public bool HasAttachment { get; set; }
     public string MessageClass { get; set; }
-    public bool IsEncryptedOrSigned => MessageClass?.StartsWith("IPM.Note.SMIME", StringComparison.OrdinalIgnoreCase) == true;
+    public bool IsEncryptedOrSigned =>
+        MessageClass?.StartsWith("IPM.Note.SMIME", StringComparison.OrdinalIgnoreCase) == true;
     public bool IsDetailRead { get; set; }
     public string PlainTextBody { get; set; }
     public MessageHeader Header { get; } = new();
@@ -50,71 +54,137 @@ public class Message
     public List<Property> Properties { get; } = new();
 
     /// <summary>Sets the list columns from a contents table row or the message's own properties.</summary>
-    internal void Fill(PropSet p)
+    internal void Fill(PropSet properties)
     {
-        var subject = p.Str(PidTagSubject);
-        Subject = subject?.Length >= 2 && subject[0] == '\u0001' ? subject[2..] : subject;
-        From = p.Str(PidTagSenderName) ?? p.Str(PidTagSentRepresentingName);
-        To = p.Str(PidTagDisplayTo);
-        Cc = p.Str(PidTagDisplayCc);
-        Date = (p.Time(PidTagMessageDeliveryTime) ?? p.Time(PidTagClientSubmitTime))?.ToLocalTime();
-        Size = p.Int(PidTagMessageSize);
-        Importance = (MessageImportance)p.Int(PidTagImportance, 1);
-        int flags = p.Int(PidTagMessageFlags);
-        HasAttachment = (flags & 0x10) != 0;
-        MessageClass = p.Str(PidTagMessageClass);
+        // A subject with a prefix ("RE: ") starts with 0x01 and the prefix length plus one.
+        var subject = properties.Str(PidTagSubject);
+        if (subject?.Length >= 2 && subject[0] == '\u0001')
+        {
+            subject = subject[2..];
+        }
+
+        Subject = subject;
+        From = properties.Str(PidTagSenderName) ?? properties.Str(PidTagSentRepresentingName);
+        To = properties.Str(PidTagDisplayTo);
+        Cc = properties.Str(PidTagDisplayCc);
+        var time = properties.Time(PidTagMessageDeliveryTime) ?? properties.Time(PidTagClientSubmitTime);
+        Date = time?.ToLocalTime();
+        Size = properties.Int(PidTagMessageSize);
+        Importance = (MessageImportance)properties.Int(PidTagImportance, 1);
+        HasAttachment = (properties.Int(PidTagMessageFlags) & MessageFlagHasAttachment) != 0;
+        MessageClass = properties.Str(PidTagMessageClass);
     }
 
-    public string GetBodyAsHtmlString() => IsBodyHtml ? BodyHtml : $"<html><body><pre>{WebUtility.HtmlEncode(Body)}</pre></body></html>";
+    public string GetBodyAsHtmlString()
+    {
+        if (IsBodyHtml)
+        {
+            return BodyHtml;
+        }
+
+        return $"<html><body><pre>{WebUtility.HtmlEncode(Body)}</pre></body></html>";
+    }
 
     public FlowDocument GetBodyAsFlowDocument()
     {
-        var doc = new FlowDocument();
-        if (BodyRtf != null) new TextRange(doc.ContentStart, doc.ContentEnd).Load(new MemoryStream(BodyRtf), DataFormats.Rtf);
-        return doc;
+        var document = new FlowDocument();
+        if (BodyRtf != null)
+        {
+            var content = new TextRange(document.ContentStart, document.ContentEnd);
+            content.Load(new MemoryStream(BodyRtf), DataFormats.Rtf);
+        }
+
+        return document;
     }
 
     /// <summary>Replaces each cid: reference to an attachment by a data: URI of its content.</summary>
     public string EmbedAttachments(string html, XstFile file)
     {
-        foreach (var a in Attachments.Where(a => a.ContentId != null && html.Contains("cid:" + a.ContentId, StringComparison.OrdinalIgnoreCase)))
+        foreach (var attachment in Attachments)
         {
+            if (attachment.ContentId == null)
+            {
+                continue;
+            }
+
+            string reference = "cid:" + attachment.ContentId;
+            if (!html.Contains(reference, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
             var content = new MemoryStream();
-            file.SaveAttachment(content, a);
-            html = html.Replace("cid:" + a.ContentId, $"data:{a.MimeTag ?? "application/octet-stream"};base64,{Convert.ToBase64String(content.ToArray())}", StringComparison.OrdinalIgnoreCase);
-            a.IsInline = true;
+            file.SaveAttachment(content, attachment);
+            string mimeType = attachment.MimeTag ?? "application/octet-stream";
+            string dataUri = $"data:{mimeType};base64,{Convert.ToBase64String(content.ToArray())}";
+            html = html.Replace(reference, dataUri, StringComparison.OrdinalIgnoreCase);
+            attachment.IsInline = true;
         }
+
         return html;
     }
 
     /// <summary>From, Sent, To, Cc and Subject lines; addresses shown when displayEmailType is set.</summary>
-    string[] PrintHeader(bool displayEmailType) => new[]
+    private string[] PrintHeader(bool displayEmailType)
     {
-        $"From: {From}{(displayEmailType && Header.FromAddress != null ? $" <{Header.FromAddress.Address}>" : "")}",
-        $"Sent: {Date}",
-        $"To: {(displayEmailType ? string.Join("; ", Header.ToAddresses) : To)}",
-        $"Cc: {(displayEmailType ? string.Join("; ", Header.CcAddresses) : Cc)}",
-        $"Subject: {Subject}"
-    };
+        string from = From;
+        string to = To;
+        string cc = Cc;
+        if (displayEmailType)
+        {
+            if (Header.FromAddress != null)
+            {
+                from += $" <{Header.FromAddress.Address}>";
+            }
+
+            to = string.Join("; ", Header.ToAddresses);
+            cc = string.Join("; ", Header.CcAddresses);
+        }
+
+        return new[]
+        {
+            $"From: {from}",
+            $"Sent: {Date}",
+            $"To: {to}",
+            $"Cc: {cc}",
+            $"Subject: {Subject}"
+        };
+    }
 
     public string EmbedHtmlPrintHeader(string html, bool displayEmailType)
     {
-        var block = $"<p>{string.Join("<br/>", PrintHeader(displayEmailType).Select(WebUtility.HtmlEncode))}</p><hr/>";
+        var lines = PrintHeader(displayEmailType).Select(WebUtility.HtmlEncode);
+        var block = $"<p>{string.Join("<br/>", lines)}</p><hr/>";
+        // The block goes after the <body> tag, or first when there is none.
         int body = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
-        int at = body < 0 ? 0 : html.IndexOf('>', body) + 1;
-        return html.Insert(at, block);
+        int insertAt = 0;
+        if (body >= 0)
+        {
+            insertAt = html.IndexOf('>', body) + 1;
+        }
+
+        return html.Insert(insertAt, block);
     }
 
-    public void EmbedRtfPrintHeader(FlowDocument doc, bool displayEmailType)
+    public void EmbedRtfPrintHeader(FlowDocument document, bool displayEmailType)
     {
         var block = new Paragraph(new Run(string.Join(Environment.NewLine, PrintHeader(displayEmailType))));
-        if (doc.Blocks.FirstBlock == null) doc.Blocks.Add(block);
-        else doc.Blocks.InsertBefore(doc.Blocks.FirstBlock, block);
+        if (document.Blocks.FirstBlock == null)
+        {
+            document.Blocks.Add(block);
+        }
+        else
+        {
+            document.Blocks.InsertBefore(document.Blocks.FirstBlock, block);
+        }
     }
 
     /// <summary>The header lines, a blank line, then the text (the html flag is not used for plain text).</summary>
-    public string EmbedTextPrintHeader(string text, bool html, bool displayEmailType) =>
-        string.Join(Environment.NewLine, PrintHeader(displayEmailType)) + Environment.NewLine + Environment.NewLine + text;
+    public string EmbedTextPrintHeader(string text, bool html, bool displayEmailType)
+    {
+        string header = string.Join(Environment.NewLine, PrintHeader(displayEmailType));
+        return header + Environment.NewLine + Environment.NewLine + text;
+    }
 
     /// <summary>Reads the inner MIME message of an S/MIME message into Body/BodyHtml/Attachments.</summary>
     public void ReadSignedOrEncryptedMessage(XstFile file)
@@ -124,13 +194,15 @@ public class Message
         var data = stream.ToArray();
         MimeEntity entity;
         if (MessageClass.Equals("IPM.Note.SMIME.MultipartSigned", StringComparison.OrdinalIgnoreCase))
+        {
             entity = MimeEntity.Load(new MemoryStream(data));
+        }
         else
         {
             // Signed content, enveloped content, or one inside the other: unwrap while it is CMS.
             while (data.Length > 0 && data[0] == 0x30)
             {
-                if (ContentInfo.GetContentType(data).Value == "1.2.840.113549.1.7.3")
+                if (ContentInfo.GetContentType(data).Value == OidEnvelopedData)
                 {
                     var enveloped = new EnvelopedCms();
                     enveloped.Decode(data);
@@ -144,25 +216,50 @@ public class Message
                     data = signed.ContentInfo.Content;
                 }
             }
+
             entity = MimeEntity.Load(new MemoryStream(data));
         }
-        if (entity is MultipartSigned multipartSigned) entity = multipartSigned[0];
+
+        if (entity is MultipartSigned multipartSigned)
+        {
+            entity = multipartSigned[0];
+        }
+
         var mime = new MimeMessage { Body = entity };
         Body = mime.TextBody;
         BodyHtml = mime.HtmlBody;
-        (IsBodyHtml, IsBodyRtf, IsBodyText) = (BodyHtml != null, false, BodyHtml == null && Body != null);
+        IsBodyHtml = BodyHtml != null;
+        IsBodyRtf = false;
+        IsBodyText = BodyHtml == null && Body != null;
         Attachments.Clear();
-        foreach (var part in mime.BodyParts.Where(x => x.IsAttachment || x is not TextPart))
+        foreach (var part in mime.BodyParts.Where(part => part.IsAttachment || part is not TextPart))
         {
             var content = new MemoryStream();
-            if (part is MimePart mimePart) mimePart.Content.DecodeTo(content);
-            else if (part is MessagePart messagePart) messagePart.Message.WriteTo(content);
-            var name = part is MessagePart m ? m.Message.Subject : ((MimePart)part).FileName;
+            string name;
+            if (part is MessagePart messagePart)
+            {
+                messagePart.Message.WriteTo(content);
+                name = messagePart.Message.Subject;
+            }
+            else
+            {
+                var mimePart = (MimePart)part;
+                mimePart.Content.DecodeTo(content);
+                name = mimePart.FileName;
+            }
+
             Attachments.Add(new Attachment
             {
-                Owner = this, Content = content.ToArray(), FileName = name, DisplayName = name, Size = content.Length,
-                IsFile = part is MimePart, IsEmail = part is MessagePart, ContentId = part.ContentId,
-                MimeTag = part.ContentType.MimeType, IsInline = !part.IsAttachment
+                Owner = this,
+                Content = content.ToArray(),
+                FileName = name,
+                DisplayName = name,
+                Size = content.Length,
+                IsFile = part is MimePart,
+                IsEmail = part is MessagePart,
+                ContentId = part.ContentId,
+                MimeTag = part.ContentType.MimeType,
+                IsInline = !part.IsAttachment
             });
         }
     }

@@ -21,9 +21,21 @@ public class XstProperties
 /// </summary>
 public class XstFile
 {
-    const uint NidMessageStore = 0x21, NidRootFolder = 0x122, NidAttachmentTable = 0x671, NidRecipientTable = 0x692;
+    private const uint NidMessageStore = 0x21;
+    private const uint NidRootFolder = 0x122;
+    private const uint NidAttachmentTable = 0x671;
+    private const uint NidRecipientTable = 0x692;
+    private const uint NidTypeHierarchyTable = 0x0D;    // a folder's subfolders
+    private const uint NidTypeContentsTable = 0x0E;     // a folder's messages
+    private const int AttachMethodByValue = 1;
+    private const int AttachMethodEmbeddedMessage = 5;
+    private const int AttachFlagRenderedInBody = 4;
 
-    public XstFile(string fileName) { FileName = fileName; }
+    public XstFile(string fileName)
+    {
+        FileName = fileName;
+    }
+
     public string FileName { get; }
     public XstProperties Xst { get; private set; }
 
@@ -34,10 +46,11 @@ public class XstFile
         using var ndb = Ndb.Open(FileName);
         if (ndb != null)
         {
-            var p = ndb.PC(ndb.FindNode(NidMessageStore).Value);
-            Xst.DisplayName = p.Str(PidTagDisplayName);
-            Xst.PasswordHash = (uint)p.Int(PidTagPstPassword);
+            var properties = ndb.PC(ndb.FindNode(NidMessageStore).Value);
+            Xst.DisplayName = properties.Str(PidTagDisplayName);
+            Xst.PasswordHash = (uint)properties.Int(PidTagPstPassword);
         }
+
         return Xst;
     }
 
@@ -45,21 +58,41 @@ public class XstFile
     public Folder ReadFolderTree()
     {
         using var ndb = Ndb.Open(FileName);
-        if (ndb == null) return null;
+        if (ndb == null)
+        {
+            return null;
+        }
+
         var root = NewFolder(NidRootFolder, ndb.PC(ndb.FindNode(NidRootFolder).Value));
         ReadFolders(ndb, root);
         return root;
     }
 
-    Folder NewFolder(uint nid, PropSet p) => new Folder
+    private Folder NewFolder(uint nid, PropSet properties)
     {
-        XstFile = this, Nid = nid, Name = p.Str(PidTagDisplayName),
-        ContentCount = (uint)p.Int(PidTagContentCount), ContentUnreadCount = (uint)p.Int(PidTagContentUnreadCount)
-    };
+        return new Folder
+        {
+            XstFile = this,
+            Nid = nid,
+            Name = properties.Str(PidTagDisplayName),
+            ContentCount = (uint)properties.Int(PidTagContentCount),
+            ContentUnreadCount = (uint)properties.Int(PidTagContentUnreadCount)
+        };
+    }
 
-    void ReadFolders(Ndb ndb, Folder folder)
+    /// <summary>The NID of a folder's table of the given type: the folder's NID index with that type.</summary>
+    private static uint TableNid(Folder folder, uint nidType)
     {
-        if (ndb.FindNode(folder.Nid & ~0x1Fu | 0x0D) is not Node node) return;
+        return folder.Nid & ~0x1Fu | nidType;
+    }
+
+    private void ReadFolders(Ndb ndb, Folder folder)
+    {
+        if (ndb.FindNode(TableNid(folder, NidTypeHierarchyTable)) is not Node node)
+        {
+            return;
+        }
+
         foreach (var (id, row) in ndb.Table(node))
         {
             var child = NewFolder(id, row);
@@ -73,12 +106,16 @@ public class XstFile
     {
         folder.Messages.Clear();
         using var ndb = Ndb.Open(FileName);
-        if (ndb.FindNode(folder.Nid & ~0x1Fu | 0x0E) is not Node node) return;
+        if (ndb.FindNode(TableNid(folder, NidTypeContentsTable)) is not Node node)
+        {
+            return;
+        }
+
         foreach (var (id, row) in ndb.Table(node))
         {
-            var m = new Message { Folder = folder, Nid = id };
-            m.Fill(row);
-            folder.Messages.Add(m);
+            var message = new Message { Folder = folder, Nid = id };
+            message.Fill(row);
+            folder.Messages.Add(message);
         }
     }
 
@@ -89,60 +126,158 @@ public class XstFile
         ReadMessage(ndb, message, message.Node ?? ndb.FindNode(message.Nid).Value);
     }
 
-    void ReadMessage(Ndb ndb, Message m, Node node)
+    private void ReadMessage(Ndb ndb, Message message, Node node)
     {
-        var subs = ndb.SubNodes(node.Sub);
-        var p = ndb.PC(node, subs);
-        m.Fill(p);
-        m.Properties.Clear();
-        m.Properties.AddRange(p.Select(x => new Property { Id = (ushort)x.Key, Value = x.Value }));
-        m.Body = p.Str(PidTagBody);
-        m.BodyHtml = p.TryGetValue(PidTagHtml, out var html) ? html as string
-            ?? Encoding.GetEncoding(p.Int(PidTagInternetCodepage, p.Int(PidTagMessageCodepage, 1252))).GetString((byte[])html) : null;
-        m.BodyRtf = p.Bin(PidTagRtfCompressed) is byte[] rtf ? Rtf.Decompress(rtf) : null;
-        bool hasHtml = m.BodyHtml != null, hasRtf = m.BodyRtf != null, hasText = m.Body != null;
-        int native = p.Int(PidTagNativeBody);
-        if (native == 1 && hasText || native == 2 && hasRtf || native == 3 && hasHtml) (hasHtml, hasRtf, hasText) = (native == 3, native == 2, native == 1);
-        (m.IsBodyHtml, m.IsBodyRtf, m.IsBodyText) = (hasHtml, !hasHtml && hasRtf, !hasHtml && !hasRtf && hasText);
+        var subNodes = ndb.SubNodes(node.Sub);
+        var properties = ndb.PC(node, subNodes);
+        message.Fill(properties);
+        message.Properties.Clear();
+        foreach (var property in properties)
+        {
+            message.Properties.Add(new Property { Id = (ushort)property.Key, Value = property.Value });
+        }
 
-        string senderName = p.Str(PidTagSenderName), senderAddress = p.Str(PidTagSenderSmtpAddress) ?? p.Str(PidTagSenderEmailAddress);
-        m.Recipients.Clear();
-        m.Recipients.Add(new Recipient { RecipientType = RecipientType.Originator, DisplayName = senderName, Address = senderAddress });
-        if (subs.TryGetValue(NidRecipientTable, out var recipients))
-            foreach (var (_, row) in ndb.Table(recipients))
-                m.Recipients.Add(new Recipient
-                {
-                    RecipientType = (RecipientType)row.Int(PidTagRecipientType), DisplayName = row.Str(PidTagDisplayName),
-                    Address = row.Str(PidTagSmtpAddress) ?? row.Str(PidTagEmailAddress)
-                });
-        m.Header.FromAddress = MailAddressOf(senderAddress, senderName);
-        m.Header.ToAddresses.Clear();
-        m.Header.ToAddresses.AddRange(m.Recipients.Where(r => r.RecipientType == RecipientType.To).Select(r => MailAddressOf(r.Address, r.DisplayName)).OfType<MailAddress>());
-        m.Header.CcAddresses.Clear();
-        m.Header.CcAddresses.AddRange(m.Recipients.Where(r => r.RecipientType == RecipientType.Cc).Select(r => MailAddressOf(r.Address, r.DisplayName)).OfType<MailAddress>());
-
-        m.Attachments.Clear();
-        if (subs.TryGetValue(NidAttachmentTable, out var attachments))
-            foreach (var (id, _) in ndb.Table(attachments))
-            {
-                var a = ndb.PC(subs[id], PidTagAttachDataBinary);
-                int method = a.Int(PidTagAttachMethod);
-                string cid = a.Str(PidTagAttachContentId);
-                m.Attachments.Add(new Attachment
-                {
-                    Owner = m, Node = subs[id], FileName = a.Str(PidTagAttachLongFilename) ?? a.Str(PidTagAttachFilename) ?? (method == 5 ? a.Str(PidTagDisplayName) : null),
-                    DisplayName = a.Str(PidTagDisplayName), Size = a.Int(PidTagAttachSize), IsFile = method == 1, IsEmail = method == 5,
-                    ContentId = cid, MimeTag = a.Str(PidTagAttachMimeTag), Hidden = a.Bool(PidTagAttachmentHidden),
-                    IsInline = (a.Int(PidTagAttachFlags) & 4) != 0 || cid != null && m.BodyHtml?.Contains("cid:" + cid, StringComparison.OrdinalIgnoreCase) == true
-                });
-            }
-        m.IsDetailRead = true;
+        ReadBodies(message, properties);
+        ReadRecipients(ndb, message, properties, subNodes);
+        ReadAttachments(ndb, message, subNodes);
+        message.IsDetailRead = true;
     }
 
-    static MailAddress MailAddressOf(string address, string displayName)
+    /// <summary>
+    /// Reads the text, HTML and RTF bodies, and shows the first of HTML, RTF and text that the message
+    /// has; PidTagNativeBody, when the message has that body, chooses it instead.
+    /// </summary>
+    private static void ReadBodies(Message message, PropSet properties)
     {
-        try { return new MailAddress(address, displayName); }
-        catch (Exception) { return null; }
+        message.Body = properties.Str(PidTagBody);
+        if (properties.TryGetValue(PidTagHtml, out var html))
+        {
+            // A binary HTML body is in the Internet code page, else in the message's.
+            int codePage = properties.Int(PidTagInternetCodepage, properties.Int(PidTagMessageCodepage, 1252));
+            message.BodyHtml = html as string ?? Encoding.GetEncoding(codePage).GetString((byte[])html);
+        }
+        else
+        {
+            message.BodyHtml = null;
+        }
+
+        byte[] rtf = properties.Bin(PidTagRtfCompressed);
+        message.BodyRtf = rtf == null ? null : Rtf.Decompress(rtf);
+
+        bool hasHtml = message.BodyHtml != null;
+        bool hasRtf = message.BodyRtf != null;
+        bool hasText = message.Body != null;
+        int nativeBody = properties.Int(PidTagNativeBody);
+        if (nativeBody == 1 && hasText || nativeBody == 2 && hasRtf || nativeBody == 3 && hasHtml)
+        {
+            hasText = nativeBody == 1;
+            hasRtf = nativeBody == 2;
+            hasHtml = nativeBody == 3;
+        }
+
+        message.IsBodyHtml = hasHtml;
+        message.IsBodyRtf = !hasHtml && hasRtf;
+        message.IsBodyText = !hasHtml && !hasRtf && hasText;
+    }
+
+    /// <summary>
+    /// The sender as the Originator, then the rows of the recipient table; also the header's addresses.
+    /// </summary>
+    private static void ReadRecipients(Ndb ndb, Message message, PropSet properties, Dictionary<uint, Node> subNodes)
+    {
+        string senderName = properties.Str(PidTagSenderName);
+        string senderAddress = properties.Str(PidTagSenderSmtpAddress) ?? properties.Str(PidTagSenderEmailAddress);
+        message.Recipients.Clear();
+        message.Recipients.Add(new Recipient
+        {
+            RecipientType = RecipientType.Originator,
+            DisplayName = senderName,
+            Address = senderAddress
+        });
+        if (subNodes.TryGetValue(NidRecipientTable, out var recipientTable))
+        {
+            foreach (var (_, row) in ndb.Table(recipientTable))
+            {
+                message.Recipients.Add(new Recipient
+                {
+                    RecipientType = (RecipientType)row.Int(PidTagRecipientType),
+                    DisplayName = row.Str(PidTagDisplayName),
+                    Address = row.Str(PidTagSmtpAddress) ?? row.Str(PidTagEmailAddress)
+                });
+            }
+        }
+
+        message.Header.FromAddress = MailAddressOf(senderAddress, senderName);
+        message.Header.ToAddresses.Clear();
+        message.Header.ToAddresses.AddRange(MailAddressesOf(message, RecipientType.To));
+        message.Header.CcAddresses.Clear();
+        message.Header.CcAddresses.AddRange(MailAddressesOf(message, RecipientType.Cc));
+    }
+
+    /// <summary>The recipients of a type that have an address MailAddress accepts.</summary>
+    private static IEnumerable<MailAddress> MailAddressesOf(Message message, RecipientType recipientType)
+    {
+        return message.Recipients
+            .Where(recipient => recipient.RecipientType == recipientType)
+            .Select(recipient => MailAddressOf(recipient.Address, recipient.DisplayName))
+            .OfType<MailAddress>();
+    }
+
+    private static MailAddress MailAddressOf(string address, string displayName)
+    {
+        try
+        {
+            return new MailAddress(address, displayName);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The rows of the attachment table, each read from its own property context without its content.
+    /// An attachment is inline when flagged so, or when the HTML body refers to its content ID.
+    /// </summary>
+    private static void ReadAttachments(Ndb ndb, Message message, Dictionary<uint, Node> subNodes)
+    {
+        message.Attachments.Clear();
+        if (!subNodes.TryGetValue(NidAttachmentTable, out var attachmentTable))
+        {
+            return;
+        }
+
+        foreach (var (id, _) in ndb.Table(attachmentTable))
+        {
+            var properties = ndb.PC(subNodes[id], PidTagAttachDataBinary);
+            int method = properties.Int(PidTagAttachMethod);
+            string displayName = properties.Str(PidTagDisplayName);
+            string contentId = properties.Str(PidTagAttachContentId);
+            string fileName = properties.Str(PidTagAttachLongFilename) ?? properties.Str(PidTagAttachFilename);
+            if (fileName == null && method == AttachMethodEmbeddedMessage)
+            {
+                // An attached message has no file name of its own.
+                fileName = displayName;
+            }
+
+            bool isFlaggedInline = (properties.Int(PidTagAttachFlags) & AttachFlagRenderedInBody) != 0;
+            bool isReferenced = contentId != null
+                && message.BodyHtml?.Contains("cid:" + contentId, StringComparison.OrdinalIgnoreCase) == true;
+            message.Attachments.Add(new Attachment
+            {
+                Owner = message,
+                Node = subNodes[id],
+                FileName = fileName,
+                DisplayName = displayName,
+                Size = properties.Int(PidTagAttachSize),
+                IsFile = method == AttachMethodByValue,
+                IsEmail = method == AttachMethodEmbeddedMessage,
+                ContentId = contentId,
+                MimeTag = properties.Str(PidTagAttachMimeTag),
+                Hidden = properties.Bool(PidTagAttachmentHidden),
+                IsInline = isFlaggedInline || isReferenced
+            });
+        }
     }
 
     /// <summary>Writes an attachment's content; an attached message is written as EML.</summary>
@@ -153,23 +288,34 @@ public class XstFile
             stream.Write(attachment.Content);
             return;
         }
+
         using var ndb = Ndb.Open(FileName);
-        var subs = ndb.SubNodes(attachment.Node.Sub);
-        var value = ndb.PC(attachment.Node, subs).GetValueOrDefault(PidTagAttachDataBinary);
-        if (value is byte[] data) stream.Write(data);
-        else if (value is PtypObjectValue o && attachment.IsEmail)
+        var subNodes = ndb.SubNodes(attachment.Node.Sub);
+        var value = ndb.PC(attachment.Node, subNodes).GetValueOrDefault(PidTagAttachDataBinary);
+        if (value is byte[] data)
         {
-            var m = new Message { Folder = attachment.Owner.Folder, Node = subs[o.Nid] };
-            ReadMessage(ndb, m, m.Node.Value);
-            EML.ConvertFromMessage(stream, m);
+            stream.Write(data);
         }
-        else if (value is PtypObjectValue ole) stream.Write(ndb.ReadAll(subs[ole.Nid].Data));
+        else if (value is PtypObjectValue attachedMessage && attachment.IsEmail)
+        {
+            var message = new Message { Folder = attachment.Owner.Folder, Node = subNodes[attachedMessage.Nid] };
+            ReadMessage(ndb, message, message.Node.Value);
+            EML.ConvertFromMessage(stream, message);
+        }
+        else if (value is PtypObjectValue attachedObject)
+        {
+            stream.Write(ndb.ReadAll(subNodes[attachedObject.Nid].Data));
+        }
     }
 
     /// <summary>Writes an attachment to a file; a given time becomes its creation and last-write time.</summary>
     public void SaveAttachment(string fileName, DateTime? creationTime, Attachment attachment)
     {
-        using (var stream = File.Create(fileName)) SaveAttachment(stream, attachment);
+        using (var stream = File.Create(fileName))
+        {
+            SaveAttachment(stream, attachment);
+        }
+
         if (creationTime is DateTime time)
         {
             File.SetCreationTime(fileName, time);

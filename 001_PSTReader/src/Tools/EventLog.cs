@@ -12,9 +12,11 @@ public static class EventLog
     {
         try
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PSTReader");
+            string localFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string folder = Path.Combine(localFolder, "PSTReader");
             Directory.CreateDirectory(folder);
-            File.AppendAllText(Path.Combine(folder, "error.log"), $"{DateTime.Now:O} {message}{Environment.NewLine}{ex}{Environment.NewLine}");
+            string entry = $"{DateTime.Now:O} {message}{Environment.NewLine}{ex}{Environment.NewLine}";
+            File.AppendAllText(Path.Combine(folder, "error.log"), entry);
         }
         catch
         {

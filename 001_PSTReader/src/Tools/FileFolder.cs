@@ -41,7 +41,8 @@ public static class FileFolder
     private static readonly Guid FOLDERID_Downloads = new("374DE290-123F-4565-9164-39C4925E467B");
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint dwFlags, IntPtr hToken, out string pszPath);
+    private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint dwFlags,
+        IntPtr hToken, out string pszPath);
 
     /// <summary>
     /// This program's own temporary folder, created if missing; ends with a directory separator.
@@ -81,7 +82,8 @@ public static class FileFolder
     /// <summary>
     /// Shows the open file dialog; returns the chosen file, or null when cancelled.
     /// </summary>
-    public static string OpenFileDialog(string initialFolder, string title, string pattern, string filterParam, bool checkFileExists)
+    public static string OpenFileDialog(string initialFolder, string title, string pattern, string filterParam,
+        bool checkFileExists)
     {
         var dialog = new OpenFileDialog
         {
@@ -126,7 +128,7 @@ public static class FileFolder
 
     public static string GetPath(KnownFolder folder)
     {
-        if (OperatingSystem.IsWindows() && SHGetKnownFolderPath(FOLDERID_Downloads, 0, IntPtr.Zero, out string path) == 0)
+        if (SHGetKnownFolderPath(FOLDERID_Downloads, 0, IntPtr.Zero, out string path) == 0)
         {
             return path;
         }
@@ -139,7 +141,7 @@ public static class FileFolder
     public static string FileNameEncode(string name)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
-        return new string((name ?? "").Select(c => invalid.Contains(c) ? '_' : c).ToArray());
+        return new string((name ?? "").Select(character => invalid.Contains(character) ? '_' : character).ToArray());
     }
 
     /// <summary>
@@ -154,7 +156,8 @@ public static class FileFolder
 
         writer.Write(1u);                                           // cItems
         writer.Write(FD_WRITESTIME | FD_FILESIZE | FD_PROGRESSUI);  // dwFlags
-        writer.Write(new byte[16 + 8 + 8 + 4 + 8 + 8]);             // clsid, sizel, pointl, dwFileAttributes, ftCreationTime, ftLastAccessTime
+        // clsid, sizel, pointl, dwFileAttributes, ftCreationTime, ftLastAccessTime
+        writer.Write(new byte[16 + 8 + 8 + 4 + 8 + 8]);
         writer.Write(file.LastWriteTimeUtc.ToFileTimeUtc());        // ftLastWriteTime
         writer.Write((uint)(file.Length >> 32));                    // nFileSizeHigh
         writer.Write((uint)file.Length);                            // nFileSizeLow

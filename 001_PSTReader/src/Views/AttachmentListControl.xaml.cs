@@ -67,7 +67,8 @@ public partial class AttachmentListControl : UserControl
 
     private void Item_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (e.ClickCount == 2) Raise(OnOpenEvent, sender);
+        if (e.ClickCount == 2)
+            Raise(OnOpenEvent, sender);
     }
 
     private void MenuOpen_Click(object sender, RoutedEventArgs e) => Raise(OnOpenEvent, sender);

@@ -11,7 +11,8 @@ public class FolderView : IFolder
     {
         Folder = folder;
         RootView = rootView;
-        FolderViews = new ObservableCollection<FolderView>(folder.Folders.Select(f => new FolderView(f, rootView)));
+        var folderViews = folder.Folders.Select(child => new FolderView(child, rootView));
+        FolderViews = new ObservableCollection<FolderView>(folderViews);
     }
 
     public RootFolderView RootView { get; set; }
@@ -19,16 +20,39 @@ public class FolderView : IFolder
     public string Name => Folder.Name;
     public uint ContentCount => Folder.ContentCount;
     public uint ContentUnreadCount => Folder.ContentUnreadCount;
-    public uint TotalContentCount => FolderViews.Aggregate(ContentCount, (n, f) => n + f.TotalContentCount);
-    public uint TotalContentUnreadCount => FolderViews.Aggregate(ContentUnreadCount, (n, f) => n + f.TotalContentUnreadCount);
+    public uint TotalContentCount => ContentCount + CountContentCount(FolderViews);
+    public uint TotalContentUnreadCount => ContentUnreadCount + CountContentUnreadCount(FolderViews);
     public ObservableCollection<FolderView> FolderViews { get; set; }
     public ObservableCollection<MessageView> MessageViews { get; set; } = new();
 
     /// <summary>The tree shows a folder's counts; the root's are hidden.</summary>
     public System.Windows.Visibility Visibility => System.Windows.Visibility.Visible;
 
+    private uint CountContentCount(ObservableCollection<FolderView> views)
+    {
+        var count = 0u;
+        foreach (var thisView in views)
+        {
+            count += thisView.TotalContentCount;
+        }
+
+        return count;
+    }
+
+    private uint CountContentUnreadCount(ObservableCollection<FolderView> views)
+    {
+        var count = 0u;
+        foreach (var thisView in views)
+        {
+            count += thisView.TotalContentUnreadCount;
+        }
+
+        return count;
+    }
+
     public void UpdateMessageViews()
     {
-        MessageViews = new ObservableCollection<MessageView>(Folder.Messages.Select(m => new MessageView(m)));
+        var messageViews = Folder.Messages.Select(message => new MessageView(message));
+        MessageViews = new ObservableCollection<MessageView>(messageViews);
     }
 }

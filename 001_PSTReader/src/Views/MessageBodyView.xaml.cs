@@ -66,7 +66,9 @@ public partial class MessageBodyView : UserControl
     private void ShowBody(UIElement body)
     {
         foreach(UIElement control in new UIElement[] { scrollTextMessage, wbMessage, rtfMessage })
+        {
             control.Visibility = control == body ? Visibility.Visible : Visibility.Collapsed;
+        }
     }
 
     /// <summary>Sets the current message to display.</summary>
@@ -100,9 +102,9 @@ public partial class MessageBodyView : UserControl
                     item.SortAndSaveAttachments(item.Message.Attachments);
 
                     //Manage text and HTML
-                    ShowBody(item.Message.IsBodyHtml ? wbMessage : item.Message.IsBodyRtf ? rtfMessage : item.Message.IsBodyText ? scrollTextMessage : null);
                     if(item.Message.IsBodyHtml)
                     {
+                        ShowBody(wbMessage);
                         var text = item.Message.GetBodyAsHtmlString();
                         // Inline attachments are written into the HTML so embedded images show
                         // without outside files.
@@ -119,6 +121,7 @@ public partial class MessageBodyView : UserControl
                     }
                     else if(item.Message.IsBodyRtf)
                     {
+                        ShowBody(rtfMessage);
                         var body = item.Message.GetBodyAsFlowDocument();
                         if(View.DisplayPrintHeaders)
                         {
@@ -129,11 +132,16 @@ public partial class MessageBodyView : UserControl
                     }
                     else if(item.Message.IsBodyText)
                     {
+                        ShowBody(scrollTextMessage);
                         var text = item.Body;
                         if(View.DisplayPrintHeaders) text = item.Message.EmbedTextPrintHeader(text, true, View.DisplayEmailType);
 
                         txtMessage.Text = text;
                         scrollTextMessage.ScrollToHome();
+                    }
+                    else
+                    {
+                        ShowBody(null);
                     }
                 }
                 else

@@ -22,7 +22,24 @@ public class MessageView : INotifyPropertyChanged
     public Message Message { get; }
     public bool IsSelected { get; set; }
     /// <summary>The importance marker: "!" for high, "↓" for low.</summary>
-    public string P => Importance == MessageImportance.High ? "!" : Importance == MessageImportance.Low ? "↓" : "";
+    public string P
+    {
+        get
+        {
+            if (Importance == MessageImportance.High)
+            {
+                return "!";
+            }
+
+            if (Importance == MessageImportance.Low)
+            {
+                return "↓";
+            }
+
+            return "";
+        }
+    }
+
     /// <summary>The attachment marker.</summary>
     public string A => HasAttachment ? "📎" : "";
     public string Subject => Message.Subject;
@@ -36,7 +53,8 @@ public class MessageView : INotifyPropertyChanged
     public MessageImportance Importance => Message.Importance;
     public bool HasAttachment => Message.HasAttachment;
     public bool IsEncryptedOrSigned => Message.IsEncryptedOrSigned;
-    public bool MayHaveInlineAttachment => Message.Attachments.Any(a => a.IsInline || !string.IsNullOrEmpty(a.ContentId));
+    public bool MayHaveInlineAttachment =>
+        Message.Attachments.Any(attachment => attachment.IsInline || !string.IsNullOrEmpty(attachment.ContentId));
 
     public IEnumerable<Recipient> Originator => Recipients(RecipientType.Originator);
     public IEnumerable<Recipient> ToRecipients => Recipients(RecipientType.To);
@@ -45,7 +63,10 @@ public class MessageView : INotifyPropertyChanged
     /// <summary>The attachments the attachment list shows, set by SortAndSaveAttachments.</summary>
     public IEnumerable<Attachment> VisibleAttachments { get; private set; } = Enumerable.Empty<Attachment>();
 
-    private IEnumerable<Recipient> Recipients(RecipientType type) => Message.Recipients.Where(r => r.RecipientType == type).ToList();
+    private IEnumerable<Recipient> Recipients(RecipientType type)
+    {
+        return Message.Recipients.Where(recipient => recipient.RecipientType == type).ToList();
+    }
 
     public void ReadSignedOrEncryptedMessage(XstFile file) => Message.ReadSignedOrEncryptedMessage(file);
 
@@ -55,7 +76,9 @@ public class MessageView : INotifyPropertyChanged
     /// </summary>
     public void SortAndSaveAttachments(IEnumerable<Attachment> attachments)
     {
-        VisibleAttachments = (attachments ?? Message.Attachments).Where(a => !a.Hidden && !a.IsInline).ToList();
+        VisibleAttachments = (attachments ?? Message.Attachments)
+            .Where(attachment => !attachment.Hidden && !attachment.IsInline)
+            .ToList();
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleAttachments)));
     }
 }

@@ -19,7 +19,7 @@ public class StretchingTreeViewItem : TreeViewItem
     public StretchingTreeViewItem()
     {
         HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        Loaded += (s, e) =>
+        Loaded += (sender, args) =>
         {
             if (VisualChildrenCount > 0 && GetVisualChild(0) is Grid grid && grid.ColumnDefinitions.Count == 3)
             {

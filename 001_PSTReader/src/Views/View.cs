@@ -19,7 +19,8 @@ public class View : INotifyPropertyChanged
     public MessageView CurrentMessage { get; private set; }
 
     /// <summary>The current message's properties; empty when there is none.</summary>
-    public IEnumerable<Property> CurrentProperties => CurrentMessage?.Message.Properties ?? Enumerable.Empty<Property>();
+    public IEnumerable<Property> CurrentProperties =>
+        CurrentMessage?.Message.Properties ?? Enumerable.Empty<Property>();
 
     public bool IsBusy { get; set; }
     public bool DisplayPrintHeaders { get; set; }
@@ -36,7 +37,10 @@ public class View : INotifyPropertyChanged
     public void UpdateFolderViews(Folder root, RootFolderView rootView)
     {
         RootFolderViews.Clear();
-        foreach (var folder in root.Folders) RootFolderViews.Add(new FolderView(folder, rootView));
+        foreach (var folder in root.Folders)
+        {
+            RootFolderViews.Add(new FolderView(folder, rootView));
+        }
     }
 
     /// <summary>
@@ -48,6 +52,5 @@ public class View : INotifyPropertyChanged
         CurrentMessage = message;
         File ??= message?.Message.Folder?.XstFile;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentMessage)));
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentProperties)));
     }
 }

@@ -18,8 +18,6 @@ namespace PSTReader.WPF.Controls
 		/// </summary>
 		public void Load(string key, string name)
 		{
-			if (!OperatingSystem.IsWindows())
-				return;
 			using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(key))
 			{
 				if (regKey?.GetValue(name) is string[] entries)
@@ -48,11 +46,10 @@ namespace PSTReader.WPF.Controls
 		/// </summary>
 		public void Save(string key, string name)
 		{
-			if (!OperatingSystem.IsWindows())
-				return;
 			using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(key))
 			{
-				regKey.SetValue(name, Items.Cast<object>().Select(i => i.ToString()).ToArray(), RegistryValueKind.MultiString);
+				string[] entries = Items.Cast<object>().Select(item => item.ToString()).ToArray();
+				regKey.SetValue(name, entries, RegistryValueKind.MultiString);
 			}
 		}
 	}

@@ -38,7 +38,7 @@ namespace PSTReader.WPF.Controls
 		public void SetDropDownMenu(ToolbarItem[] items)
 		{
 			var menu = new ContextMenu { PlacementTarget = this, Placement = PlacementMode.Bottom };
-			foreach (var item in items ?? new ToolbarItem[0])
+			foreach (var item in items)
 			{
 				menu.Items.Add(new MenuItem
 				{

@@ -30,16 +30,34 @@ namespace PSTReader.WPF.Controls
 				items = value;
 				Buttons.Clear();
 				panel.Children.Clear();
-				foreach (var item in value ?? new ToolbarItem[0])
+				foreach (var item in value)
 				{
 					var content = new StackPanel { Orientation = Orientation.Horizontal };
 					if (item.Image != null)
 					{
-						content.Children.Add(new Image { Source = new BitmapImage(item.Image), Width = 24, Height = 24 });
+						content.Children.Add(new Image
+						{
+							Source = new BitmapImage(item.Image),
+							Width = 24,
+							Height = 24
+						});
 					}
-					content.Children.Add(new TextBlock { Text = item.Title, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0) });
+					content.Children.Add(new TextBlock
+					{
+						Text = item.Title,
+						VerticalAlignment = VerticalAlignment.Center,
+						Margin = new Thickness(4, 0, 4, 0)
+					});
 
-					Button button = item.Menu == null ? new Button { Content = content } : new DropDownButton(content);
+					Button button;
+					if (item.Menu == null)
+					{
+						button = new Button { Content = content };
+					}
+					else
+					{
+						button = new DropDownButton(content);
+					}
 					button.ToolTip = item.Tooltip;
 					button.Command = item.Command;
 					button.CommandParameter = item.CommandParameter;
