@@ -60,10 +60,9 @@ internal sealed class Ndb : IDisposable
 
     private int PageSize => IsUnicode4K ? 4096 : 512;
 
-    private Ndb(SafeFileHandle file, byte[] header)
+    private Ndb(SafeFileHandle file, byte[] header, ushort version)
     {
         this.file = file;
-        ushort version = BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(VersionOffset));
         IsAnsi = version is 14 or 15;
         IsUnicode4K = version == VersionUnicode4K;
 
@@ -96,7 +95,7 @@ internal sealed class Ndb : IDisposable
 
         if (magic == HeaderMagic && version is 14 or 15 or 23 or VersionUnicode4K)
         {
-            return new Ndb(file, header);
+            return new Ndb(file, header, version);
         }
 
         file.Dispose();
