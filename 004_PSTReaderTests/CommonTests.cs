@@ -89,5 +89,16 @@ namespace PSTReader.Tests
             Assert.True(Convert.FromBase64String(cipher).Length > 256); // several blocks of a 2048-bit key
             Assert.Equal(text, decrypter.RsaDecrypt(cipher));
         }
+
+        [Fact]
+        public void DomainJoinStatus_KnowsTheServiceAccountsBySid()
+        {
+            Assert.True(new DomainJoinStatus { UserSID = "S-1-5-18" }.IsLocalSystemUser);
+            Assert.True(new DomainJoinStatus { UserSID = "S-1-5-19" }.IsLocalServiceUser);
+            Assert.True(new DomainJoinStatus { UserSID = "S-1-5-20" }.IsLocalNetworkServiceUser);
+
+            DomainJoinStatus user = new DomainJoinStatus { UserSID = "S-1-5-21-1004336348-1177238915-682003330-1001" };
+            Assert.False(user.IsLocalSystemUser || user.IsLocalServiceUser || user.IsLocalNetworkServiceUser);
+        }
     }
 }

@@ -52,18 +52,18 @@ namespace PSTReader.Common
         /// This is the security identifier (SID) for the Local System account.
         /// A special version of service account used by operating systems and services.
         /// </summary>
-        public static readonly string SID_LOCAL_SYSTEM = @"S-1-5-18-";
+        public static readonly string SID_LOCAL_SYSTEM = @"S-1-5-18";
         /// <summary>
         /// This is the security identifier (SID) for the Local Service account.
         /// A service account that is exists locally on a computer and has limited access rights.
         /// This type of security identifier (SID) is used when a service logs on to the Service Control Manager (SCM) for the first time.
         /// </summary>
-        public static readonly string SID_LOCAL_SERVICE = @"S-1-5-19-";
+        public static readonly string SID_LOCAL_SERVICE = @"S-1-5-19";
         /// <summary>
         /// This is the security identifier (SID) for the Network Service account.
         /// A predefined local account used by the service control manager.
         /// </summary>
-        public static readonly string SID_LOCAL_NETWORK_SERVICE = @"S-1-5-20-";
+        public static readonly string SID_LOCAL_NETWORK_SERVICE = @"S-1-5-20";
         /// <summary>
         /// This is the security identifier (SID) for the LocalAccount and member of Administrators group.
         /// RID 114 is local account and RID 112 is User Mode driver accounts that are created by Windows Driver Foundation.
