@@ -847,10 +847,10 @@ namespace PSTReader
 			}
 			else
 			{
+				// Unsubscribed first: a dialog shown while reopening activates the window again.
+				Activated -= MainWindow_Activated;
 				OpenLastOpenedFiles();
 			}
-
-			Activated -= MainWindow_Activated;
 		}
 
 		/// <summary>

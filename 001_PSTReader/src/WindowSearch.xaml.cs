@@ -447,7 +447,16 @@ namespace PSTReader
 				textBlockProgress.Text = "";
 			});
 
-			SearchFolder(TargetFolder, param, false);
+			try
+			{
+				SearchFolder(TargetFolder, param, false);
+			}
+			catch (Exception ex)
+			{
+				// A failed search is reported, and the window is still released below.
+				PSTReader.Tools.EventLog.Error(ex, PSTReader.Properties.Resource.ErrorReadingMessage);
+				Dispatcher.Invoke(() => MessageBox.Show(ex.ToString(), PSTReader.Properties.Resource.ErrorReadingMessage));
+			}
 
 			Dispatcher.Invoke(() =>
 			{
@@ -584,22 +593,23 @@ namespace PSTReader
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		static private string HtmlToPlainText(string html)
 		{
-			// Order matters. Entities are decoded first, whitespace between tags is collapsed,
-			// then <br> becomes a line break, and only then are the remaining tags removed. If
-			// tags were stripped first, the line breaks would be lost.
+			// Order matters. Whitespace between tags is collapsed, then <br> becomes a line break,
+			// then the remaining tags are removed, and only then are entities decoded. If tags were
+			// stripped first, the line breaks would be lost; if entities were decoded first, an
+			// encoded "<" in the text would be taken for a tag.
 			Regex REGEX_BR = new(@"<(br|BR)\s{0,1}\/{0,1}>", RegexOptions.Multiline);
 			Regex REGEX_TAG = new(@"<[^>]*(>|$)", RegexOptions.Multiline);
 			Regex REGEX_TAG2 = new(@"(>|$)(\W|\n|\r)+<", RegexOptions.Multiline);
 
 			var text = html;
-			text = WebUtility.HtmlDecode(text);
-			//Decode html specific characters
 			text = REGEX_TAG2.Replace(text, "><");
 			//Remove tag whitespace/line breaks
 			text = REGEX_BR.Replace(text, Environment.NewLine);
 			//Replace <br /> with line breaks
 			text = REGEX_TAG.Replace(text, string.Empty);
 			//Remove any tags
+			text = WebUtility.HtmlDecode(text);
+			//Decode html specific characters
 			return text;
 		}
 		private void ButtonOK_Click(object sender, RoutedEventArgs e)

@@ -44,7 +44,7 @@ namespace PSTReader.PST
       else if (Directory.Exists(pathName))
       {
         temp_dir = pathName;
-        temp_file_msg = temp_dir + random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml";
+        temp_file_msg = Path.Combine(temp_dir, random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml");
       }
       else if (File.Exists(pathName))
       {
@@ -131,10 +131,20 @@ namespace PSTReader.PST
 
         SmtpServer.UseDefaultCredentials = true;
         SmtpServer.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
-        SmtpServer.PickupDirectoryLocation = temp_dir;
-        SmtpServer.Send(mail);
+        // A pickup folder of its own, so the file found in it is this message's and no other.
+        string pickup_dir = Directory.CreateDirectory(Path.Combine(FileFolder.GetTempFolder(), Guid.NewGuid().ToString("N"))).FullName;
+        SmtpServer.PickupDirectoryLocation = pickup_dir;
+        try
+        {
+          SmtpServer.Send(mail);
+        }
+        catch (Exception)
+        {
+          Directory.Delete(pickup_dir);
+          throw;
+        }
 
-        FileInfo file = new DirectoryInfo(temp_dir).GetFiles().OrderByDescending(f => f.LastWriteTime).First();
+        FileInfo file = new DirectoryInfo(pickup_dir).GetFiles().OrderByDescending(f => f.LastWriteTime).First();
 
         mail.Dispose();
 
@@ -144,6 +154,7 @@ namespace PSTReader.PST
         }
 
         System.IO.File.Move(file.FullName, temp_file_msg);
+        Directory.Delete(pickup_dir);
         return temp_file_msg;
       }
     }

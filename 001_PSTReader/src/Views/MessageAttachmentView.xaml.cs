@@ -22,8 +22,8 @@ public partial class MessageAttachmentView : UserControl
         new FrameworkPropertyMetadata(OnViewChanged));
 
     /// <summary>
-    /// Every temporary file this control writes is recorded here; nothing in this class deletes
-    /// them, so the entries only grow.
+    /// Every temporary file this control writes is recorded here; FileFolder.ClearTempFiles deletes
+    /// them when the main window closes.
     /// </summary>
     private readonly List<string> tempFileNames = new();
 
@@ -83,6 +83,7 @@ public partial class MessageAttachmentView : UserControl
         {
             View.File.SaveAttachment(tempFileName, null, a);
             tempFileNames.Add(tempFileName);
+            FileFolder.AddTempFile(tempFileName);
             return tempFileName;
         }
         catch(Exception ex)
@@ -109,9 +110,10 @@ public partial class MessageAttachmentView : UserControl
         var dataObject = new DataObject();
         var dragFileInfo = new FileFolder.DragFileInfo(filename);
 
-        // Both streams are disposed when the method returns, after the clipboard call has run.
-        using var mstream = FileFolder.GetFileDescriptor(dragFileInfo);
-        using var mstreamContent = FileFolder.GetFileContents(dragFileInfo);
+        // The clipboard keeps the data object and reads both streams when the user pastes, so
+        // they are left open.
+        var mstream = FileFolder.GetFileDescriptor(dragFileInfo);
+        var mstreamContent = FileFolder.GetFileContents(dragFileInfo);
 
         // Setting a file descriptor with its contents lets the shell paste the attachment as a new
         // file, not as a path to the temporary copy.
@@ -145,7 +147,15 @@ public partial class MessageAttachmentView : UserControl
         var filename = FileFolder.SaveFileDialog($"{Resource.SaveAttachmentFile}", ext, $"{Resource.Attachment}|*.{ext}|All|*.*", placeName: downloadPath);
         if(!string.IsNullOrEmpty(filename))
         {
-            View.File.SaveAttachment(filename, DateTime.Now, attachment);
+            try
+            {
+                View.File.SaveAttachment(filename, DateTime.Now, attachment);
+            }
+            catch(Exception ex)
+            {
+                MessageBox.Show(ex.ToString(), "Error saving attachment");
+                return;
+            }
             MessageBox.Show(Resource.AttachmentDownloaded, Resource.TitleDownloadAttachment, MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
@@ -163,31 +173,38 @@ public partial class MessageAttachmentView : UserControl
         // Without this, Exited is never raised and the temporary file is never deleted.
         process.EnableRaisingEvents = true;
         process.Exited += Proc_Exited;
-        process.Start();
-        // The process is registered only after Start; if it exits before this line, the Exited
-        // handler may not find it.
-        dicProcess.Add(process, filename);
+        // The map is locked while the process starts, so an Exited handler that runs at once waits
+        // until the process is registered. A file handed to a program that was already running
+        // starts no process: it has no exit to wait for, and is deleted with the other temporary
+        // files.
+        lock(dicProcess)
+        {
+            if(process.Start()) dicProcess.Add(process, filename);
+        }
     }
 
     /// <summary>
-    /// Runs on a thread-pool thread, not the UI thread.
+    /// Runs on a thread-pool thread, not the UI thread, so it holds the map's lock.
     /// </summary>
     private static void Proc_Exited(object sender, EventArgs e)
     {
-        Process procToRemove = null;
-        // Scans every tracked process and does not use the sender, so a file is deleted once its
-        // process has exited.
-        foreach(var proc in dicProcess.Keys)
+        lock(dicProcess)
         {
-            if(proc.HasExited)
+            Process procToRemove = null;
+            // Scans every tracked process and does not use the sender, so a file is deleted once its
+            // process has exited.
+            foreach(var proc in dicProcess.Keys)
             {
-                if(File.Exists(dicProcess[proc])) File.Delete(dicProcess[proc]);
-                procToRemove = proc;
+                if(proc.HasExited)
+                {
+                    if(File.Exists(dicProcess[proc])) File.Delete(dicProcess[proc]);
+                    procToRemove = proc;
+                }
             }
-        }
 
-        // Only the last exited process found is removed from the map, even when the scan deleted
-        // files for several.
-        dicProcess.Remove(procToRemove);
+            // Only the last exited process found is removed from the map, even when the scan deleted
+            // files for several.
+            if(procToRemove != null) dicProcess.Remove(procToRemove);
+        }
     }
 }

@@ -24,6 +24,8 @@ public partial class MessageBodyView : UserControl
     /// </summary>
     private readonly List<string> tempFileNames = new();
     private MessageView lastKnownMessage;
+    private bool lastKnownPrintHeaders;
+    private bool lastKnownEmailType;
 
     private static readonly Dictionary<Process, string> dicProcess = new();
 
@@ -38,7 +40,8 @@ public partial class MessageBodyView : UserControl
     {
         var c = obj as MessageBodyView;
         c.DataContext = c.View;
-        // The handler is added on every change of View and never removed from a replaced View.
+        // The handler moves from a replaced View to the new one.
+        if(args.OldValue is View oldView) oldView.PropertyChanged -= c.View_PropertyChanged;
         if(c.View != null) c.View.PropertyChanged += c.View_PropertyChanged;
     }
 
@@ -78,10 +81,13 @@ public partial class MessageBodyView : UserControl
         set
         {
             // Stops the same message from being parsed and rendered again each time an unrelated
-            // property changes.
-            if(ReferenceEquals(value, lastKnownMessage)) return;
+            // property changes; a change of the print-header options renders it again.
+            if(ReferenceEquals(value, lastKnownMessage) && View.DisplayPrintHeaders == lastKnownPrintHeaders
+               && View.DisplayEmailType == lastKnownEmailType) return;
 
             lastKnownMessage = value;
+            lastKnownPrintHeaders = View.DisplayPrintHeaders;
+            lastKnownEmailType = View.DisplayEmailType;
             var item = value;
             try
             {

@@ -238,17 +238,25 @@ public partial class MessageListView
     private void CopyEmails(List<MessageView> messages)
     {
         StringCollection files = new();
-        foreach (MessageView message in messages)
+        try
         {
-            // Details must be read before conversion so the mail file is complete.
-            message.Message.Folder.XstFile.ReadMessageDetails(message.Message);
-            string file = PSTReader.PST.EML.ConvertFromMessage((string)null, message.Message);
-            // Each produced file is registered as a temporary file.
-            FileFolder.AddTempFile(file);
-            files.Add(file);
-            // The clipboard is reset on each pass with the growing list, so the last call holds
-            // every file.
-            Clipboard.SetFileDropList(files);
+            foreach (MessageView message in messages)
+            {
+                // Details must be read before conversion so the mail file is complete.
+                message.Message.Folder.XstFile.ReadMessageDetails(message.Message);
+                string file = PSTReader.PST.EML.ConvertFromMessage((string)null, message.Message);
+                // Each produced file is registered as a temporary file.
+                FileFolder.AddTempFile(file);
+                files.Add(file);
+                // The clipboard is reset on each pass with the growing list, so the last call holds
+                // every file.
+                Clipboard.SetFileDropList(files);
+            }
+        }
+        catch (Exception ex)
+        {
+            // A failed copy is shown; the clipboard keeps the messages copied before it.
+            MessageBox.Show(ex.ToString(), "Error exporting messages");
         }
     }
 
@@ -329,6 +337,11 @@ public partial class MessageListView
             Application.Current.Dispatcher.Invoke(() =>
             {
                 Mouse.OverrideCursor = null;
+                // A failed export is shown, so no missing file goes unnoticed.
+                if (task.Exception != null)
+                {
+                    MessageBox.Show(task.Exception.InnerException.ToString(), "Error exporting messages");
+                }
             });
 
         });
