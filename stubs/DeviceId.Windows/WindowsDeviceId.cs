@@ -1,5 +1,5 @@
 // Stand-in for the DeviceId.Windows package, which is not served here. It is written from its one
-// caller, LicenseHelper.GetDeviceId (002_PSTReaderCommon/src/CertificateHelper.cs):
+// caller, LicenseHelper.GetDeviceId (PSTReader.Common/src/CertificateHelper.cs):
 //     new DeviceIdBuilder().OnWindows(windows => windows.AddWindowsDeviceId()).ToString()
 // On Windows it adds the machine's Windows device id (HKLM\SOFTWARE\Microsoft\SQMClient, MachineId);
 // elsewhere OnWindows adds nothing.
