@@ -1,6 +1,5 @@
 using PSTReader.PST;
 using PSTReader.WPF;
-using System.Printing;
 using System.Windows;
 
 namespace PSTReader

@@ -2,9 +2,6 @@ using PSTReader.WPF;
 using System.IO;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Shapes;
-using Microsoft.Extensions.Configuration;
 
 namespace PSTReader
 {

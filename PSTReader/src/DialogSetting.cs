@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using PSTReader.Common;
 using PSTReader.WPF;
 using System;
@@ -8,13 +7,9 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
-using System.Windows.Automation.Text;
 using System.Windows.Controls;
-using Application = System.Windows.Application;
-using FontFamily = System.Windows.Media.FontFamily;
 using MessageBox = System.Windows.MessageBox;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using Panel = System.Windows.Controls.Panel;
 
 namespace PSTReader;
 

@@ -1,12 +1,8 @@
-using System.Net.Mail;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using PSTReader.Common;
 using PSTReader.PST;
-using PSTReader.Views;
 using PSTReader.WPF;
 
 namespace PSTReader;

@@ -1,16 +1,10 @@
 using Microsoft.Win32;
-using MsgKit.Enums;
 using PSTReader.Common;
 using PSTReader.Views;
-using PSTReader.WPF;
-using PSTReader.WPF.Controls;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Data;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using PSTReader.PST;
 
 namespace PSTReader.Views;
 

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using PSTReader.PST;
 
 namespace PSTReader.Views;
 

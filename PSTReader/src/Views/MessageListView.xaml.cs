@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.IO;
 using System.Text.Json;
 using PSTReader.Tools;
-using PSTReader.PST;
 using PSTReader.Properties;
 
 namespace PSTReader.Views;

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace PSTReader.Views;
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 
 namespace PSTReader.Views;
 
