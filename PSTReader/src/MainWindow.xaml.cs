@@ -19,7 +19,7 @@ using System.Windows.Input;
 
 namespace PSTReader
 {
-	public partial class MainWindow : Window, ICommand, System.Windows.Markup.IComponentConnector
+	public partial class MainWindow : Window, ICommand
 	{
 		WindowUtil windowUtil;
 		private List<ToolbarItem> listToolbar;
@@ -130,10 +130,6 @@ namespace PSTReader
 
 			this.LoadConfig();
 
-			Uri uriOpen = new Uri("pack://application:,,,/Resources/Icons/folder_document.ico");
-			Uri uriClose = new Uri("pack://application:,,,/Resources/Icons/close.ico");
-			Uri uriSearch = new Uri("pack://application:,,,/Resources/Icons/magnifying_glass.ico");
-
 			listToolbar = new List<ToolbarItem>();
 
 			toolbarItemOpen = CreateToolbarItem(uriOpen, Properties.Resource.Toolbar_Open
@@ -165,8 +161,8 @@ namespace PSTReader
 		/// </summary>
 		private void MessageItemView_OnHeaderDetailClicked(object sender, RoutedEventArgs e)
 		{
-			var din = e.OriginalSource as Property[];
-			foreach (var item in din)
+			var properties = e.OriginalSource as Property[];
+			foreach (var item in properties)
 			{
 				if (item.CsvId == "007d")
 				{
