@@ -28,34 +28,31 @@ namespace PSTReader.PST
     public static string ConvertFromMessage(string pathName, Message message)
     {
       string temp_dir;
-      string temp_file_msg;
+      string temp_file_eml;
 
       Random random = new Random();
       Stack<MemoryStream> memoryStreams = new Stack<MemoryStream>();
 
       if (string.IsNullOrEmpty(pathName))
       {
-        string temp_dir2 = FileFolder.GetTempFolder();
-        FileFolder.GetTempFolder();
-        FileFolder.GetTempFolder();
-        temp_file_msg = temp_dir2 + random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml";
-        temp_dir = temp_dir2;
+        temp_dir = FileFolder.GetTempFolder();
+        temp_file_eml = temp_dir + random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml";
       }
       else if (Directory.Exists(pathName))
       {
         temp_dir = pathName;
-        temp_file_msg = Path.Combine(temp_dir, random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml");
+        temp_file_eml = Path.Combine(temp_dir, random.Next(0x10000000, 0x1FFFFFFF).ToString("X") + ".eml");
       }
       else if (File.Exists(pathName))
       {
         temp_dir = FileFolder.GetTempFolder();
-        temp_file_msg = pathName;
+        temp_file_eml = pathName;
         System.IO.File.Delete(pathName);
       }
       else
       {
         temp_dir = FileFolder.GetTempFolder();
-        temp_file_msg = pathName;
+        temp_file_eml = pathName;
       }
 
       using (SmtpClient SmtpServer = new SmtpClient())
@@ -153,9 +150,9 @@ namespace PSTReader.PST
           memoryStreams.Pop().Dispose();
         }
 
-        System.IO.File.Move(file.FullName, temp_file_msg);
+        System.IO.File.Move(file.FullName, temp_file_eml);
         Directory.Delete(pickup_dir);
-        return temp_file_msg;
+        return temp_file_eml;
       }
     }
   }
