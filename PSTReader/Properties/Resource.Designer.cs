@@ -364,9 +364,9 @@ namespace PSTReader.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Search.
         /// </summary>
-        internal static string TitlteSearch {
+        internal static string TitleSearch {
             get {
-                return ResourceManager.GetString("TitlteSearch", resourceCulture);
+                return ResourceManager.GetString("TitleSearch", resourceCulture);
             }
         }
         

@@ -240,7 +240,7 @@ namespace PSTReader
 			// Must run after InitializeComponent, because it writes into the named controls.
 			LoadSearchParameters();
 
-			Title = PSTReader.Properties.Resource.TitlteSearch;
+			Title = PSTReader.Properties.Resource.TitleSearch;
 
 			comboBoxFrom.Load(REG_KEY, REG_FROM);
 			comboBoxTo.Load(REG_KEY, REG_TO);
@@ -285,13 +285,13 @@ namespace PSTReader
 					PSTReader.Tools.EventLog.Error(ex, PSTReader.Properties.Resource.ErrorReadingMessage);
 				}
 
-				var mview = new PSTReader.Views.View();
+				var view = new PSTReader.Views.View();
 				var win = new PSTReader.WindowMessage();
 				win.Owner = this;
 				win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-				win.View = mview;
+				win.View = view;
 				var msg = new MessageView(mv.Message);
-				mview.SetMessage(msg);
+				view.SetMessage(msg);
 				win.Show();
 			}
 		}

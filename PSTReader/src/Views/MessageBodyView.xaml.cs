@@ -37,11 +37,11 @@ public partial class MessageBodyView : UserControl
 
     private static void OnViewChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
     {
-        var c = obj as MessageBodyView;
-        c.DataContext = c.View;
+        var bodyView = obj as MessageBodyView;
+        bodyView.DataContext = bodyView.View;
         // The handler moves from a replaced View to the new one.
-        if(args.OldValue is View oldView) oldView.PropertyChanged -= c.View_PropertyChanged;
-        if(c.View != null) c.View.PropertyChanged += c.View_PropertyChanged;
+        if(args.OldValue is View oldView) oldView.PropertyChanged -= bodyView.View_PropertyChanged;
+        if(bodyView.View != null) bodyView.View.PropertyChanged += bodyView.View_PropertyChanged;
     }
 
     /// <summary>Gets the view-level object.</summary>

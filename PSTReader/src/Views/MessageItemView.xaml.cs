@@ -20,11 +20,11 @@ public partial class MessageItemView : System.Windows.Controls.UserControl
   /// </summary>
   private static void OnViewChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
   {
-    MessageItemView sw = obj as MessageItemView;
-    sw.DataContext = sw.View;
-    sw.Header.View = sw.View;
-    sw.Body.View = sw.View;
-    sw.Attachment.View = sw.View;
+    MessageItemView itemView = obj as MessageItemView;
+    itemView.DataContext = itemView.View;
+    itemView.Header.View = itemView.View;
+    itemView.Body.View = itemView.View;
+    itemView.Attachment.View = itemView.View;
   }
   #endregion
   public bool HasMessageHeader
