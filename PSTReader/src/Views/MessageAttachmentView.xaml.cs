@@ -105,7 +105,6 @@ public partial class MessageAttachmentView : UserControl
         //We have to save the file in a temporary folder check of size is not 0
         var filename = SaveAttachmentToTemporaryFile(attachment);
         if(filename == null) return;
-        var fiTemp = new FileInfo(filename);
 
         var dataObject = new DataObject();
         var dragFileInfo = new FileFolder.DragFileInfo(filename);
