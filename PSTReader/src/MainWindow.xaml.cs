@@ -474,8 +474,6 @@ namespace PSTReader
 			var param = parameter as Parameter;
 			var commandId = (ToolbarCommand)param.CommandId;
 
-			var toolbarItem = param.Owner != null && param.Owner is ToolbarItem ? (ToolbarItem)param.Owner : null;
-			
 			if(param.Param != null && param.Param is FileRecord)
 			{
 				fileRecord = (FileRecord)param.Param;
