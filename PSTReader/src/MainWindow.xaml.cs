@@ -669,7 +669,7 @@ namespace PSTReader
 					{
 						json = regKey?.GetValue(REG_CONFIG) as string;
 						userConfig = JsonSerializer.Deserialize<Config>(json);
-						if (applicationConfig.ColumnsConfig == null) listView.ColumnsWith = userConfig?.ColumnsConfig;
+						if (applicationConfig.ColumnsConfig == null) listView.ColumnsWidth = userConfig?.ColumnsConfig;
 					}
 				}
 
@@ -717,7 +717,7 @@ namespace PSTReader
 			// This reload is done before every write, including the one made after each opened
 			// file.
 			LoadConfig();
-			applicationConfig.ColumnsConfig = listView.ColumnsWith;
+			applicationConfig.ColumnsConfig = listView.ColumnsWidth;
 
 			try
             {

@@ -155,7 +155,7 @@ public partial class MessageListView
     /// <summary>
     /// Get and set the columns width
     /// </summary>
-    public string ColumnsWith
+    public string ColumnsWidth
     {
         get
         {
